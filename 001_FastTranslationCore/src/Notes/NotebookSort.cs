@@ -1,0 +1,1 @@
+namespace FastTranslation.Core.Notes;

@@ -1,0 +1,11 @@
+namespace FastTranslation.Core;
+
+/// <summary>
+/// Result of one update check; Failed says only that the check itself did not complete.
+/// </summary>
+public enum UpdateCheckStatus
+{
+    Available,
+    UpToDate,
+    Failed,
+}
