@@ -70,9 +70,9 @@ public sealed class SelectionCoordinator : IDisposable
     {
         if (!settings.ClipboardFallbackEnabled)
         {
-            return CaptureEmptyReason.ClipboardDisabled;
+            return CaptureEmptyReason.ClipboardFallbackDisabled;
         }
-        return IsClipboardRisky(processName) ? CaptureEmptyReason.ClipboardRisky : CaptureEmptyReason.ClipboardNoText;
+        return IsClipboardRisky(processName) ? CaptureEmptyReason.ClipboardRisky : CaptureEmptyReason.ClipboardEmpty;
     }
 
     /// <summary>

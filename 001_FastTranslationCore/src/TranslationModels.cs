@@ -9,6 +9,11 @@ public enum TranslationErrorCode
     RateLimited,
     ContentTooLong,
     InvalidResponse,
+    QuotaExhausted,
+    GatewayResultUnavailable,
+    GatewayUnavailable,
+    TranslationFailed,
+    EmptyInput,
 }
 
 /// <summary>

@@ -12,15 +12,21 @@ public sealed class TranslationService
 
     private readonly ITranslationProvider _provider;
     private readonly ILexicon? _lexicon;          // 本地词典短路（可选）
+    private readonly Func<bool> _isSignedIn;
     private readonly ConcurrentDictionary<string, TranslationResult> _cache = new();
     private readonly object _cacheEvictionLock = new();
     private readonly LinkedList<string> _cacheOrder = new();
     private CancellationTokenSource? _inFlight;
 
-    public TranslationService(ITranslationProvider provider, ILexicon? lexicon = null)
+    /// <param name="isSignedIn">
+    /// Signed in, the provider answers through the account's gateway; signed out, with the user's
+    /// own key. Cached results are kept apart by that state.
+    /// </param>
+    public TranslationService(ITranslationProvider provider, ILexicon? lexicon = null, Func<bool>? isSignedIn = null)
     {
         _provider = provider;
         _lexicon = lexicon;
+        _isSignedIn = isSignedIn ?? (() => false);
     }
 
     /// <summary>译英词汇：本地词典（ECDICT）直接查表，命中即返回、不走网络。</summary>
@@ -47,7 +53,8 @@ public sealed class TranslationService
             return false;
         }
 
-        result = new TranslationResult(normalized, entry.Summary, source, target, "ECDICT",
+        result = new TranslationResult(normalized, entry.Summary,
+            LanguageCatalog.ToApiName(source), LanguageCatalog.ToApiName(target), "ECDICT",
             Environment.TickCount64 - started, FromCache: false)
         {
             Dictionary = entry,
@@ -94,7 +101,7 @@ public sealed class TranslationService
 
         // The key uses API names and the normalized text, so inputs differing only in whitespace
         // or invisible characters share an entry.
-        string cacheKey = $"{request.Model}|{request.SourceLanguage}>{request.TargetLanguage}|{request.Text}";
+        string cacheKey = $"{(_isSignedIn() ? "account" : "own")}|{request.Model}|{request.SourceLanguage}>{request.TargetLanguage}|{request.Text}";
         if (_cache.TryGetValue(cacheKey, out var cached))
         {
             TouchCacheKey(cacheKey);

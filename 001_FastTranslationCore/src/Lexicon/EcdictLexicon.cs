@@ -50,6 +50,43 @@ public sealed class EcdictLexicon : ILexicon
         _index = index;
     }
 
+    /// <summary>
+    /// Indexes dictionary/ecdict.ftd: UTF-8 rows "word\tphonetic\ttranslation\texchange\ttag", one a
+    /// line. Only each row's offset and length are kept; a row is decoded when it is looked up.
+    /// Null when the file is missing or unreadable or holds no usable row.
+    /// </summary>
+    public static ILexicon? TryLoad(string path)
+    {
+        try
+        {
+            if (!File.Exists(path)) return null;
+            var bytes = File.ReadAllBytes(path);
+            var index = new Dictionary<string, EntryRef>(StringComparer.OrdinalIgnoreCase);
+            var start = 0;
+            while (start < bytes.Length && index.Count < MaxEntries)
+            {
+                var end = Array.IndexOf(bytes, (byte)'\n', start);
+                if (end < 0) end = bytes.Length;
+                var length = end - start;
+                if (length > 0 && bytes[end - 1] == (byte)'\r') length--;
+                var tab = Array.IndexOf(bytes, (byte)'\t', start, length);
+                // Rows with no word, an over-long word or an over-long payload are skipped.
+                if (tab > start && tab - start <= MaxWordBytes && length <= MaxPayloadBytes)
+                {
+                    var word = Encoding.UTF8.GetString(bytes, start, tab - start).Trim();
+                    // The first row of a word wins.
+                    if (word.Length > 0) index.TryAdd(word, new EntryRef(start, length));
+                }
+                start = end + 1;
+            }
+            return index.Count == 0 ? null : new EcdictLexicon(path, index);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>Decodes exactly one indexed row. The file stream is local and disposed immediately.</summary>
     public bool TryLookup(string word, out DictionaryEntry? entry)
     {
@@ -168,9 +205,9 @@ internal static class EcdictText
     private static (string Pos, string Body) SplitPartOfSpeech(string line)
     {
         var i = line.IndexOf('.');
-        // A prefix counts only when the dot is at index 1 to 5, so "n." and "interj." match but a
+        // A prefix counts only when the dot is at index 1 to 6, so "n." and "interj." match but a
         // longer word followed by a full stop does not.
-        if (i <= 0 || i > 5) return (string.Empty, line);
+        if (i <= 0 || i > 6) return (string.Empty, line);
         var prefix = line[..i];
         if (!prefix.All(char.IsAsciiLetter)) return (string.Empty, line);
         var canonical = MapPartOfSpeech(prefix);

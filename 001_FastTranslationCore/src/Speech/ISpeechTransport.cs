@@ -47,3 +47,16 @@ public interface ISpeechTransport : System.IAsyncDisposable
     /// </summary>
     event System.Action<SpeechTransportEvent>? Received;
 }
+
+/// <summary>
+/// One transport event. Only the fields of its Kind carry meaning: SentenceId/Text/IsFinal for
+/// Sentence, Seconds for Usage, Code/Message for Error.
+/// </summary>
+public sealed record SpeechTransportEvent(
+    SpeechTransportKind Kind,
+    int SentenceId,
+    string Text,
+    bool IsFinal,
+    double Seconds,
+    string Code,
+    string Message);

@@ -16,6 +16,15 @@ public sealed record SpeechTranscriptLine(
 }
 
 /// <summary>会话参数。</summary>
+/// <remarks>
+/// Tunables for the speech tab path:
+/// - SourceRate: the audio sample rate of the session.
+/// - MaxSentences 200: the oldest sentences are evicted beyond this count.
+/// - DebounceMs 500: finals arriving within this window go out as one micro-batch.
+/// - MaxConcurrency 2: micro-batches go out in parallel, at most this many at once.
+/// - QueueCapacity 8: at most 8 batches waiting; when full the oldest waiting batch is dropped —
+///   stale speech lines are not worth backfilling.
+/// </remarks>
 public sealed record SpeechSessionOptions(
     int SourceRate,
     int MaxSentences = 200,

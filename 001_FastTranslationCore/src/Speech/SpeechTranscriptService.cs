@@ -8,23 +8,6 @@ using System.Threading.Tasks;
 namespace FastTranslation.Core.Speech;
 
 /// <summary>
-/// Tunables for the speech tab path:
-/// - SourceRate: the audio sample rate of the session.
-/// - MaxSentences 200: the oldest sentences are evicted beyond this count.
-/// - DebounceMs 500: finals arriving within this window go out as one micro-batch.
-/// - MaxConcurrency 2: micro-batches go out in parallel, at most this many at once.
-/// - QueueCapacity 8: at most 8 batches waiting; when full the oldest waiting batch is dropped —
-///   stale speech lines are not worth backfilling.
-/// </summary>
-public sealed record SpeechSessionOptions(
-  int SourceRate,
-  int MaxSentences = 200,
-  int DebounceMs = 500,
-  int MaxConcurrency = 2,
-  int QueueCapacity = 8
-);
-
-/// <summary>
 /// The speech-tab transcription pipeline: recognized `原:` lines in arrival order, finals merging
 /// into the line in place, a debounce that micro-batches finals into one translation request split
 /// back per sentence by line breaks, a bounded-parallel worker, and a bounded waiting queue that

@@ -1,0 +1,15 @@
+namespace FastTranslation.Stubs.Gateway;
+
+/// <summary>Builds the stand-in server; the tests start it the same way on a loopback port.</summary>
+public static class GatewayApp
+{
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Services.AddSingleton<GatewayState>();
+        var app = builder.Build();
+        app.UseWebSockets();
+        // Each area maps its own paths here.
+        return app;
+    }
+}
