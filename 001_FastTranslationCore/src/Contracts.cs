@@ -11,8 +11,8 @@ public sealed record CapturedSelection(
     CaptureMethod Method,
     string SourceProcessName,
     long SourceWindowHandle,
-    int[]? SourceElementRuntimeId,
-    bool IsWritable)
+    int[]? SourceElementRuntimeId = null,
+    bool IsWritable = false)
 {
     /// <summary>
     /// Differs from Failed only in keeping no source process or window; both report UiAutomation

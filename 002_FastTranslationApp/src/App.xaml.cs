@@ -523,7 +523,7 @@ public partial class App : Application, IResultPresenter
                         "那只敏捷的棕色狐狸跳过了那只懒惰的狗。",
                         "auto", "Chinese", "qwen-mt-flash", 486, false)
                     {
-                        Usage = new TokenUsage(PromptTokens: 56, CompletionTokens: 9),
+                        Usage = new TokenUsage(InputTokens: 56, OutputTokens: 9),
                         Notice = "本月额度已用完，这次用了你自己的 Key",
                     }, CapturedSelection.Empty(new ScreenPoint(200, 260)));
                 }
@@ -1603,8 +1603,8 @@ public partial class App : Application, IResultPresenter
             var outcome = replace
                 ? await _writeBack!.ReplaceAsync(_lastSelection, _lastResult.TranslatedText)
                 : await _writeBack!.InsertAsync(_lastSelection, _lastResult.TranslatedText);
-            // AppliedButClipboardOnly still lands the text, just on the clipboard.
-            if (outcome is not WriteBackOutcome.Applied and not WriteBackOutcome.AppliedButClipboardOnly)
+            // CopiedInstead still lands the text, just on the clipboard.
+            if (outcome is not (WriteBackOutcome.Replaced or WriteBackOutcome.Inserted or WriteBackOutcome.CopiedInstead))
             {
                 _card?.ShowNotice(replace ? "当前内容不能替换诶，换一个试试" : "当前内容不能插入诶，换一个试试");
             }

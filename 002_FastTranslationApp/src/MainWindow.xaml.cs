@@ -116,6 +116,14 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>Signed out, the shell stays up but nothing in it can be used until sign-in unlocks it.</summary>
+    public void SetLoginLocked(bool locked)
+    {
+        SidebarItems.IsEnabled = !locked;
+        PageHost.IsEnabled = !locked;
+        CaptureToggle.IsEnabled = !locked;
+    }
+
     public void RefreshAccountStatus(string? email, string planDisplay)
     {
         AccountStatus.Text = email is null ? "账号：未登录" : $"账号：{email}";

@@ -1,4 +1,3 @@
-using FastTranslation.App.Services;
 using FastTranslation.Core.Account;
 using FastTranslation.Platform.Windows;
 using System.Threading;

@@ -1,0 +1,9 @@
+namespace FastTranslation.App;
+
+/// <summary>Which form the sign-in panel shows.</summary>
+public enum AuthPanelMode
+{
+    Login,
+    Register,
+    Reset,
+}
