@@ -249,6 +249,8 @@ public partial class MainWindow : Window
     public void ReportDocumentProgress(double fraction, int done, int total) =>
         _documentPage?.ReportProgress(fraction, done, total);
 
+    public void CancelDocumentRun() => _documentPage?.CancelRun();
+
     private UserControl Placeholder(MainPageId page)
     {
         var text = new TextBlock

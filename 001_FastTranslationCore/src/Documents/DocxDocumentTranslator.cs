@@ -154,7 +154,8 @@ public sealed class DocxDocumentTranslator : IDocumentTranslator
 
     /// <summary>
     /// Replaces the paragraph's text, keeping the first run and its properties — character styling
-    /// often lives on the first run — and removing the text of the remaining runs.
+    /// often lives on the first run — and removing the text of the remaining runs. Line breaks in
+    /// the replacement become w:br again.
     /// </summary>
     private static void Apply(XElement paragraph, string replacement)
     {
@@ -165,20 +166,30 @@ public sealed class DocxDocumentTranslator : IDocumentTranslator
         // stay, and bare runs are removed.
         foreach (var extraRun in runs.Skip(1))
         {
-            foreach (var text in extraRun.Elements(W + "t").ToList()) text.Remove();
+            foreach (var text in extraRun.Elements().Where(IsTextChild).ToList()) text.Remove();
             if (!extraRun.Elements().Any()) extraRun.Remove();
         }
 
-        var target = runs[0].Element(W + "t");
-        if (target is null) return;
-        target.Value = replacement;
-        // Without xml:space="preserve", leading and trailing spaces of the translation could be
-        // dropped.
-        target.SetAttributeValue(XNamespace.Xml + "space", "preserve");
+        // The first run's text children are all read into the segment, so all give way to the
+        // replacement, which takes the place of the first of them.
+        var texts = runs[0].Elements().Where(IsTextChild).ToList();
+        texts[0].AddBeforeSelf(replacement.Split('\n').SelectMany((line, i) => i == 0
+            ? new[] { TextElement(line) }
+            : new[] { new XElement(W + "br"), TextElement(line) }));
+        foreach (var text in texts) text.Remove();
     }
 
+    // Without xml:space="preserve", leading and trailing spaces of the translation could be
+    // dropped.
+    private static XElement TextElement(string value) =>
+        new(W + "t", new XAttribute(XNamespace.Xml + "space", "preserve"), value);
+
+    /// <summary>
+    /// Only runs whose nearest paragraph is this one: a text box inside the paragraph holds
+    /// paragraphs of its own, which are segments of their own.
+    /// </summary>
     private static IEnumerable<XElement> TextRuns(XElement paragraph) =>
-        paragraph.Descendants(W + "r").Where(IsPlainTextRun);
+        paragraph.Descendants(W + "r").Where(run => run.Ancestors(W + "p").First() == paragraph && IsPlainTextRun(run));
 
     /// <summary>
     /// A run that also holds a drawing, picture, object or field character is excluded from both
@@ -188,10 +199,15 @@ public sealed class DocxDocumentTranslator : IDocumentTranslator
         run.Element(W + "t") is not null
         && !run.Elements().Any(e => NonTextRunChildren.Contains(e.Name));
 
+    /// <summary>The text of a run is its w:t values with each w:br or w:cr read as a line break.</summary>
+    private static bool IsTextChild(XElement element) =>
+        element.Name == W + "t" || element.Name == W + "br" || element.Name == W + "cr";
+
     private static string ExtractText(XElement paragraph)
     {
-        // Only the first w:t of each run is read, and runs are joined without separators.
-        var text = string.Concat(TextRuns(paragraph).Select(run => run.Element(W + "t")!.Value));
+        // Every w:t of each run is read, and runs are joined without separators.
+        var text = string.Concat(TextRuns(paragraph).SelectMany(run => run.Elements().Where(IsTextChild))
+            .Select(child => child.Name == W + "t" ? child.Value : "\n"));
         // Whitespace-only paragraphs become empty, so Load emits no segment for them.
         return string.IsNullOrWhiteSpace(text) ? string.Empty : text;
     }

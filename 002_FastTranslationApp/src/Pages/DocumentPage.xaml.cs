@@ -85,7 +85,7 @@ public partial class DocumentPage : UserControl
                 "{0} · {1} 段 · 计 {2:N0} 字符",
                 Path.GetFileName(result.OutputPath),
                 result.TotalSegments,
-                result.Chars);
+                result.Characters);
             FailedCard.Visibility = result.Failed.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             FailedTitle.Text = string.Format(CultureInfo.InvariantCulture, "有 {0} 段没译成", result.Failed.Count);
             FailedList.ItemsSource = result.Failed;
@@ -424,6 +424,9 @@ public partial class DocumentPage : UserControl
             await RefreshQuotaAsync();
         }
     }
+
+    /// <summary>Stops the running translation, as the Cancel button does; the window calls it on sign-out.</summary>
+    public void CancelRun() => _cts?.Cancel();
 
     private void Cancel_Click(object sender, RoutedEventArgs e)
     {
