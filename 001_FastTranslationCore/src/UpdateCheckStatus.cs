@@ -5,7 +5,7 @@ namespace FastTranslation.Core;
 /// </summary>
 public enum UpdateCheckStatus
 {
-    Available,
+    UpdateAvailable,
     UpToDate,
     Failed,
 }

@@ -14,7 +14,7 @@ public sealed record UpdateCheckResult(
     /// <summary>
     /// Available with no Manifest is not reported as an update.
     /// </summary>
-    public bool HasUpdate => Status == UpdateCheckStatus.Available && Manifest is not null;
+    public bool HasUpdate => Status == UpdateCheckStatus.UpdateAvailable && Manifest is not null;
 }
 
 public static class UpdateChannel
@@ -62,12 +62,17 @@ public sealed class UpdateChecker
     private readonly HttpClient _http;
     private readonly IReadOnlyList<string> _manifestUrls;
     private readonly ReleaseVersion _currentVersion;
+    private readonly string? _publisherKey;
 
-    public UpdateChecker(HttpClient http, IReadOnlyList<string> manifestUrls, ReleaseVersion currentVersion)
+    /// <summary>
+    /// 只收用 <paramref name="publisherKey"/> 签过名的清单;别的源(域名被劫持)端出来的清单按失败算,赛跑照常往下走。
+    /// </summary>
+    public UpdateChecker(HttpClient http, IReadOnlyList<string> manifestUrls, ReleaseVersion currentVersion, string? publisherKey)
     {
         _http = http;
         _manifestUrls = manifestUrls;
         _currentVersion = currentVersion;
+        _publisherKey = publisherKey;
     }
 
     public async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellationToken)
@@ -128,7 +133,7 @@ public sealed class UpdateChecker
             {
                 // 答案定了,另一条路白跑就停掉
                 race.Cancel();
-                return new UpdateCheckResult(UpdateCheckStatus.Available, outcome, $"{_currentVersion} -> {outcome.Version}", won.Value.Url);
+                return new UpdateCheckResult(UpdateCheckStatus.UpdateAvailable, outcome, $"{_currentVersion} -> {outcome.Version}", won.Value.Url);
             }
 
             // Among up-to-date answers the highest version is kept, so a slower source reporting a
@@ -233,9 +238,14 @@ public sealed class UpdateChecker
             }
 
             var json = await response.Content.ReadAsStringAsync(token).ConfigureAwait(false);
-            return UpdateManifest.TryParse(json, out var manifest, out var error)
+            if (!UpdateManifest.TryParse(json, out var manifest, out var error))
+            {
+                return SourceResult.Failed(url, error);
+            }
+
+            return manifest.VerifySignature(_publisherKey ?? string.Empty)
                 ? SourceResult.Ok(url, manifest)
-                : SourceResult.Failed(url, error);
+                : SourceResult.Failed(url, "signature does not match the publisher key");
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {

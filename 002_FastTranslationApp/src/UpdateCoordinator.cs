@@ -75,12 +75,12 @@ internal sealed class UpdateCoordinator : IDisposable
             // The first tick comes 30 seconds after Start; from then on checks run every six
             // hours.
             _timer.Interval = CheckInterval;
-            await CheckAsync(interactive: false).ConfigureAwait(true);
+            await CheckAsync(userInitiated: false).ConfigureAwait(true);
         };
         _timer.Start();
     }
 
-    public async Task CheckAsync(bool interactive)
+    public async Task CheckAsync(bool userInitiated)
     {
         // The flag is unsynchronised and relies on calls arriving on the dispatcher thread. A
         // check requested while one runs is dropped, not queued, and an interactive one then shows
@@ -104,18 +104,18 @@ internal sealed class UpdateCoordinator : IDisposable
                     UpdateLog.Write($"up to date ({current})");
                     // Background checks never show a notice; only interactive ones report
                     // up-to-date or failure.
-                    if (interactive) _show(UpdateCheckNotice.UpToDate(current));
+                    if (userInitiated) _show(UpdateCheckNotice.UpToDate(current));
                     break;
                 default:
                     UpdateLog.Write($"check failed: {result.Detail}");
-                    if (interactive) _show(UpdateCheckNotice.Failed(UpdateChannel.ReleasesPageUrl));
+                    if (userInitiated) _show(UpdateCheckNotice.Failed(UpdateChannel.ReleasesPageUrl));
                     break;
             }
         }
         catch (Exception ex)
         {
             UpdateLog.Write($"check threw: {ex}");
-            if (interactive) _show(UpdateCheckNotice.Failed(UpdateChannel.ReleasesPageUrl));
+            if (userInitiated) _show(UpdateCheckNotice.Failed(UpdateChannel.ReleasesPageUrl));
         }
         finally
         {
