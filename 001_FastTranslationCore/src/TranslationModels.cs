@@ -51,6 +51,9 @@ public sealed record TranslationRequest(
     /// removal of invisible characters.
     /// </summary>
     public const int MaxInputLength = 5000;
+
+    /// <summary>One document run's id, sent to the gateway as X-FT-Request-Id; null gives each call its own.</summary>
+    public Guid? GatewayOperationId { get; init; }
 }
 
 public sealed record TokenUsage(long InputTokens, long OutputTokens)
