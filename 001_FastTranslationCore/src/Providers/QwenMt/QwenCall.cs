@@ -115,7 +115,7 @@ internal sealed class QwenCall : IDisposable
             OperationCanceledException when caller.IsCancellationRequested => TranslationError.Cancelled(),
             OperationCanceledException => TranslationError.Network("请求超时"),
             HttpRequestException http => TranslationError.Network(http.Message),
-            JsonException or KeyNotFoundException or InvalidOperationException or FormatException
+            JsonException or KeyNotFoundException or InvalidOperationException or FormatException or IndexOutOfRangeException
                 => TranslationError.InvalidResponse(exception.Message),
             _ => null!,
         };
