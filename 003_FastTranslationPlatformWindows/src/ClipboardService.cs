@@ -104,7 +104,7 @@ public static class ClipboardService
         return null;
     }
 
-    public static void RestoreClipboard(IDataObject data)
+    public static void RestoreClipboard(IDataObject? data)
     {
         // A null backup leaves the clipboard untouched.
         if (data is null) return;

@@ -372,12 +372,13 @@ public sealed partial class ImageResultWindow : IDisposable
         Present();
     }
 
-    public void MarkSaved(string kind)
+    public void MarkSaved(string kind = "单词")
     {
         _saved = true;
         _saveNote.Content = "已保存";
         _saveNote.IsEnabled = false;
-        // The kind is put inside the message. For example, "单词" gives "已保存到单词本".
+        // The kind is put inside the message. For example, "单词" gives "已保存到单词本"; the App
+        // passes none, so the message names the notebook as the save button does.
         ShowSaveStatus("已保存到" + kind + "本", "FtTextSecondaryBrush");
     }
 
@@ -659,5 +660,20 @@ public sealed partial class ImageResultWindow : IDisposable
     public void Dispose()
     {
         _window.Close();
+    }
+
+    /// <summary>
+    /// The nearest element of type T at or above the source. Content elements such as a Run are not
+    /// visuals, so their parent comes from the logical tree.
+    /// </summary>
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current is not null and not T)
+        {
+            current = current is Visual or System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(current)
+                : LogicalTreeHelper.GetParent(current);
+        }
+        return current as T;
     }
 }

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.IO;
 
 namespace FastTranslation.Platform.Windows;
 

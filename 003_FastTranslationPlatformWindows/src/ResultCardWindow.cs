@@ -445,6 +445,19 @@ public sealed class ResultCardWindow : IDisposable
     private ScreenRect? _lastRect;
     private bool _hasPosition;
 
+    /// <summary>可见卡片左上角的物理坐标；卡片未显示时为 null（保存成功的提示借此接替卡片的位置）。</summary>
+    public ScreenPoint? VisibleResultOrigin
+    {
+        get
+        {
+            if (!_window.IsVisible) return null;
+            var hwnd = new System.Windows.Interop.WindowInteropHelper(_window).Handle;
+            return hwnd != IntPtr.Zero && NativeMethods.GetWindowRect(hwnd, out var rect)
+                ? new ScreenPoint(rect.Left, rect.Top)
+                : null;
+        }
+    }
+
     /// <summary>物理坐标点是否命中卡片可见区（窗口外点击判关）。</summary>
     public bool ContainsPhysical(ScreenPoint p)
     {

@@ -29,6 +29,9 @@ public sealed class WindowsSelectionCapture : ISelectionCapture, IDisposable
     private readonly Func<string, bool> _isExcluded;
     private readonly Dispatcher _dispatcher;
     private readonly Action<string>? _log;
+    private readonly Func<long, bool> _isOwnWindow;
+    /// <summary>Bumped to drop toolbar requests still being read; only touched on the dispatcher.</summary>
+    private int _toolbarGeneration;
 
     public event Action<TriggerEvent>? TriggerRaised;
     /// <summary>Raw pre-gate mouse-down.</summary>
@@ -38,15 +41,17 @@ public sealed class WindowsSelectionCapture : ISelectionCapture, IDisposable
 
     public WindowsSelectionCapture(
         Dispatcher dispatcher,
-        Func<bool>? fallbackEnabled = null,
-        Action<string>? log = null,
-        Func<string, bool>? isExcluded = null)
+        Func<bool>? clipboardFallbackEnabled = null,
+        Action<string>? diagnostics = null,
+        Func<string, bool>? isExcludedProcess = null,
+        Func<long, bool>? foregroundIsOurOwnWindow = null)
     {
         _dispatcher = dispatcher;
         // When no predicate is supplied, the clipboard fallback stays on.
-        _fallbackEnabled = fallbackEnabled ?? (() => true);
-        _isExcluded = isExcluded ?? (_ => false);
-        _log = log;
+        _fallbackEnabled = clipboardFallbackEnabled ?? (() => true);
+        _isExcluded = isExcludedProcess ?? (_ => false);
+        _log = diagnostics;
+        _isOwnWindow = foregroundIsOurOwnWindow ?? (_ => false);
         _monitor = new LowLevelMouseMonitor();
         _reader = new UiaSelectionReader(400, 3);
 
@@ -84,6 +89,13 @@ public sealed class WindowsSelectionCapture : ISelectionCapture, IDisposable
         // text-selection gesture.
         var ibeamSeen = s.IBeamAtUp || (s.IBeamAtDown && drag);
         var (kind, clickCount) = Classify(s, drag);
+        // A gesture in one of our own windows (the speech captions; the click brings it to the
+        // foreground) is handled by that window itself, which raises its own toolbar request.
+        if (_isOwnWindow(s.SourceWindowHandle))
+        {
+            Diag("gate reject: own window");
+            return;
+        }
         var proc = GetProcessName(s.SourceWindowHandle);
 
         // Exclusion runs before any UIA probe, so excluded apps never get a hit-test or a copy.
@@ -116,6 +128,7 @@ public sealed class WindowsSelectionCapture : ISelectionCapture, IDisposable
             // Looks up the process name again instead of reusing proc, so the value handed to the
             // worker comes from its own lookup.
             var sourceProcess = GetProcessName(hwnd);
+            var generation = _toolbarGeneration;
             // UIA reading can be slow, so it runs off the UI thread and only the result is posted
             // back to the dispatcher.
             _ = Task.Run(() =>
@@ -125,6 +138,8 @@ public sealed class WindowsSelectionCapture : ISelectionCapture, IDisposable
                 catch { captured = CapturedSelection.Failed(point, sourceProcess ?? string.Empty, hwnd); }
                 _dispatcher.BeginInvoke(() =>
                 {
+                    // A request discarded while it was being read is dropped.
+                    if (generation != _toolbarGeneration) return;
                     try
                     {
                         // Written on the dispatcher but read through Volatile.Read, so other
@@ -233,7 +248,7 @@ public sealed class WindowsSelectionCapture : ISelectionCapture, IDisposable
                 .Select(r => new ScreenRect((int)r.X, (int)r.Y, (int)r.Width, (int)r.Height)).ToList();
             // The UIA-reported window wins; the caller's handle is used only when UIA gave 0.
             var hwnd = uia.SourceWindowHandle != 0 ? uia.SourceWindowHandle : fallbackWindowHandle;
-            return new CapturedSelection(uia.Text, r, point, CaptureMethod.UIA,
+            return new CapturedSelection(uia.Text, r, point, CaptureMethod.UiAutomation,
                 !string.IsNullOrEmpty(sourceProcessName) ? sourceProcessName : GetProcessName(hwnd),
                 hwnd, uia.RuntimeId, uia.IsWritable);
         }
@@ -250,7 +265,7 @@ public sealed class WindowsSelectionCapture : ISelectionCapture, IDisposable
             var r = uia.Rects.Where(r => !r.IsEmpty && r.Width > 0 && r.Height > 0)
                 .Select(r => new ScreenRect((int)r.X, (int)r.Y, (int)r.Width, (int)r.Height)).ToList();
             return Task.FromResult(new CapturedSelection(
-                uia.Text, r, point, CaptureMethod.UIA, GetProcessName(uia.SourceWindowHandle), uia.SourceWindowHandle,
+                uia.Text, r, point, CaptureMethod.UiAutomation, GetProcessName(uia.SourceWindowHandle), uia.SourceWindowHandle,
                 uia.RuntimeId, uia.IsWritable));
         }
         // This path returns Empty while ReadSelectionAt returns Failed, which callers may treat
@@ -281,7 +296,7 @@ public sealed class WindowsSelectionCapture : ISelectionCapture, IDisposable
 
             // A clipboard capture has no rects or runtime id, and is always marked writable.
             return new CapturedSelection(text, Array.Empty<ScreenRect>(), anchor,
-                CaptureMethod.Clipboard, GetProcessName(sourceWindowHandle), sourceWindowHandle, null, true);
+                CaptureMethod.ClipboardFallback, GetProcessName(sourceWindowHandle), sourceWindowHandle, null, true);
         }
         finally
         {
@@ -293,347 +308,12 @@ public sealed class WindowsSelectionCapture : ISelectionCapture, IDisposable
     private CapturedSelection _cached = CapturedSelection.Empty(default);
     public CapturedSelection CachedSelection => Volatile.Read(ref _cached);
 
+    /// <summary>Drops any toolbar request whose read is still running, so it cannot replace a toolbar shown since.</summary>
+    public void DiscardPendingToolbarRequest() => _toolbarGeneration++;
+
     /// <summary>The UIA reader used for capture.</summary>
     public UiaSelectionReader Reader => _reader;
 
 
     public void Dispose() => _monitor.Dispose();
-}
-
-/// <summary>
-/// Write-back service: verify the selection via UIA → paste the replacement, verify it landed,
-/// restore the clipboard. Aborts when focus drifts or the selection changed.
-/// </summary>
-public sealed class WriteBackService : IWriteBack
-{
-    private const ushort VK_RIGHT = 0x27;
-
-    private readonly UiaSelectionReader _reader;
-    private readonly Action<string>? _log;
-
-    public WriteBackService(UiaSelectionReader reader, Action<string>? log = null)
-    {
-        _reader = reader;
-        _log = log;
-    }
-
-    /// <inheritdoc />
-    public async Task<WriteBackOutcome> ReplaceAsync(
-        CapturedSelection source,
-        string replacement,
-        CancellationToken cancellationToken)
-    {
-        if (string.IsNullOrEmpty(replacement))
-            return WriteBackOutcome.Unsupported;
-
-        // The source window must still hold focus. Re-focusing it would not help once
-        // focus moved: the region captured then may no longer be selected, and replacing
-        // could hit unrelated content. Abort instead.
-        try
-        {
-            // Comparing against the stored handle assumes it is the top-level window; a child
-            // handle never matches.
-            if (NativeMethods.GetForegroundWindow() != (IntPtr)source.SourceWindowHandle)
-            {
-                Diag($"replace abort: fg={NativeMethods.GetForegroundWindow()} want={source.SourceWindowHandle}");
-                return WriteBackOutcome.FocusLost;
-            }
-        }
-        catch { return WriteBackOutcome.FocusLost; }
-
-        Diag("replace: start");
-
-        // Validate against a fresh UIA read when one yields text; otherwise rely on the
-        // foreground-window check above.
-        UiaSelection? now = _reader.ReadAt(source.Anchor);
-        var canVerifyText = now != null && !string.IsNullOrEmpty(now.Text);
-
-        if (canVerifyText)
-        {
-            // Both sides go through the same normalization, so only line breaks and edge
-            // whitespace differences are tolerated.
-            var a = NormalizeForCompare(source.Text);
-            var b = NormalizeForCompare(now!.Text);
-            if (!string.Equals(a, b, StringComparison.Ordinal))
-            {
-                Diag(
-                    "replace abort: selection changed");
-                return Aborted(source);
-            }
-            // Runtime ids are compared only when both are present; a missing id does not abort.
-            if (source.SourceElementRuntimeId != null
-                && now.RuntimeId != null
-                && !RuntimeIdEquals(source.SourceElementRuntimeId, now.RuntimeId))
-            {
-                Diag("replace abort: runtime id changed");
-                return Aborted(source);
-            }
-        }
-        else
-        {
-            Diag("replace: fg-only validation");
-        }
-
-        // Try to restore the clipboard later — but don't race the target's paste.
-        string? backup = null;
-        // Only text is backed up here, so non-text clipboard formats are not restored by
-        // write-back.
-        try { backup = ClipboardService.TryGetText(); } catch { }
-        try
-        {
-            // Stage the replacement on the clipboard.
-            ClipboardService.SetText(replacement);
-            // Gives the clipboard owner change time to propagate before the paste keystrokes.
-            await Task.Delay(60, cancellationToken);
-
-            // Re-check the focus precondition immediately before injecting.
-            if (NativeMethods.GetForegroundWindow() != (IntPtr)source.SourceWindowHandle)
-                return WriteBackOutcome.FocusLost;
-
-            // Paste with ctrl+v.
-            var inputs = new List<NativeMethods.INPUT>
-            {
-                KeyInput(NativeMethods.VK_CONTROL, down: true),
-                KeyInput(NativeMethods.VK_V, down: true),
-                KeyInput(NativeMethods.VK_V, down: false),
-                KeyInput(NativeMethods.VK_CONTROL, down: false),
-            };
-            var sendResult = NativeMethods.SendInput((uint)inputs.Count, inputs.ToArray(),
-                Marshal.SizeOf<NativeMethods.INPUT>());
-            // SendInput returns the number injected; anything short of 4 counts as blocked.
-            var sent = sendResult == inputs.Count;
-            await Task.Delay(200, cancellationToken);
-
-            // Typing after a partial send may duplicate text if part of the paste went through.
-            if (!sent)
-            {
-                // Fallback: the paste input was blocked; type the replacement directly.
-                sent = TryUnicodeType(replacement);
-            }
-            if (!sent)
-                return WriteBackOutcome.Unsupported;
-
-            // Post-condition: the replacement must actually appear in a writable target.
-            var restored = WriteBackOutcome.Replaced;
-            // Landing is checked only when the pre-check could read text; unverifiable targets are
-            // reported as Replaced.
-            if (source.Method == CaptureMethod.UIA && canVerifyText)
-            {
-                var landed = await VerifyLandedAsync(source.SourceWindowHandle, replacement, cancellationToken);
-                Diag($"replace: landed={landed}");
-                if (!landed) return WriteBackOutcome.Unsupported;
-            }
-            return restored;
-        }
-        finally
-        {
-            // Restore the user's clipboard after the target has had time to paste.
-            if (backup != null)
-            {
-                try
-                {
-                    // The delay ignores cancellation so the restore happens even when the caller
-                    // cancelled.
-                    await Task.Delay(400, CancellationToken.None);
-                    // Restoring too early would let the target paste the user's old clipboard
-                    // instead of the replacement.
-                    ClipboardService.SetText(backup);
-                }
-                catch { }
-            }
-        }
-    }
-
-    /// <inheritdoc />
-    public async Task<WriteBackOutcome> InsertAsync(
-        CapturedSelection source,
-        string text,
-        CancellationToken cancellationToken)
-    {
-        Diag("insert: start");
-        if (string.IsNullOrEmpty(text)) return WriteBackOutcome.Unsupported;
-
-        // Source window must still hold focus before any injection.
-        try
-        {
-            if (NativeMethods.GetForegroundWindow() != (IntPtr)source.SourceWindowHandle)
-            {
-                Diag($"insert abort: fg={NativeMethods.GetForegroundWindow()} want={source.SourceWindowHandle}");
-                return WriteBackOutcome.FocusLost;
-            }
-        }
-        catch { return WriteBackOutcome.FocusLost; }
-
-        UiaSelection? now = _reader.ReadAt(source.Anchor);
-        var canVerifyText = now != null && !string.IsNullOrEmpty(now.Text);
-        if (canVerifyText && now is not null)
-        {
-            var a = NormalizeForCompare(source.Text);
-            var b = NormalizeForCompare(now.Text);
-            if (!string.Equals(a, b, StringComparison.Ordinal))
-            {
-                Diag("insert abort: text mismatch");
-                return Aborted(source);
-            }
-            Diag("insert: validation ok");
-        }
-        else Diag("insert: selection not verifiable via UIA (fg-only validation)");
-
-        // Collapse the selection with the Right arrow → the caret sits at the selection's end.
-        var collapse = new[]
-        {
-            KeyInput(VK_RIGHT, down: true),
-            KeyInput(VK_RIGHT, down: false),
-        };
-        // The result is not checked; a blocked collapse is caught by the read that follows.
-        NativeMethods.SendInput((uint)collapse.Length, collapse, Marshal.SizeOf<NativeMethods.INPUT>());
-        // Gives the target time to move the caret before the selection is read again.
-        await Task.Delay(140, cancellationToken);
-
-        UiaSelection? after = _reader.ReadAt(source.Anchor);
-        Diag($"insert: after collapse read={(after == null ? "null" : $"{after.Text.Length}ch")}");
-        // Require verification that selection actually collapsed.
-        if (after is not null && !string.IsNullOrEmpty(after.Text))
-        {
-            _log?.Invoke("insert abort: selection did not collapse");
-            return Aborted(source);
-        }
-
-        // Stage the text on the clipboard and paste.
-        string? backup = null;
-        try { backup = ClipboardService.TryGetText(); } catch { }
-        try
-        {
-            ClipboardService.SetText(text);
-            await Task.Delay(60, cancellationToken);
-
-            if (NativeMethods.GetForegroundWindow() != (IntPtr)source.SourceWindowHandle)
-            {
-                Diag($"insert abort: fg changed before paste fg={NativeMethods.GetForegroundWindow()} want={source.SourceWindowHandle}");
-                return WriteBackOutcome.FocusLost;
-            }
-
-            var inputs = new List<NativeMethods.INPUT>
-            {
-                KeyInput(NativeMethods.VK_CONTROL, down: true),
-                KeyInput(NativeMethods.VK_V, down: true),
-                KeyInput(NativeMethods.VK_V, down: false),
-                KeyInput(NativeMethods.VK_CONTROL, down: false),
-            };
-            var sendResult = NativeMethods.SendInput((uint)inputs.Count, inputs.ToArray(),
-                Marshal.SizeOf<NativeMethods.INPUT>());
-            var sent = sendResult == inputs.Count;
-            Diag($"insert: paste sent={sent}");
-            if (!sent) sent = TryUnicodeType(text);
-            if (!sent) return WriteBackOutcome.Unsupported;
-
-            if (source.Method == CaptureMethod.UIA && canVerifyText)
-            {
-                var landed = await VerifyLandedAsync(source.SourceWindowHandle, text, cancellationToken);
-                Diag($"insert: landed={landed}");
-                if (!landed) return WriteBackOutcome.Unsupported;
-            }
-            return WriteBackOutcome.Inserted;
-        }
-        finally
-        {
-            if (backup != null)
-            {
-                try
-                {
-                    await Task.Delay(400, CancellationToken.None);
-                    ClipboardService.SetText(backup);
-                }
-                catch { }
-            }
-        }
-    }
-
-    /// <summary>Poll a UIA TextPattern subtree a few frames for the pasted text.</summary>
-    private async Task<bool> VerifyLandedAsync(long windowHandle, string pastedText, CancellationToken ct)
-    {
-        // Four tries at 250 ms give the paste about one second to appear.
-        for (var attempt = 0; attempt < 4; attempt++)
-        {
-            await Task.Delay(250, ct);
-            if (_reader.TextContainsInWindow(windowHandle, pastedText))
-                return true;
-        }
-        return false;
-    }
-
-    /// <summary>
-    /// The source parameter is unused; every abort maps to the same outcome.
-    /// </summary>
-    private static WriteBackOutcome Aborted(CapturedSelection source) => WriteBackOutcome.Aborted;
-
-    /// <summary>Direct keystroke injection of the text (fallback when the paste input is blocked).</summary>
-    private static bool TryUnicodeType(string text)
-    {
-        try
-        {
-            // Iterates UTF-16 units, so a surrogate pair is sent as two KEYEVENTF_UNICODE events,
-            // which is how Unicode input expects it.
-            foreach (var ch in text)
-            {
-                var down = new NativeMethods.INPUT
-                {
-                    type = NativeMethods.INPUT_KEYBOARD,
-                    u = new NativeMethods.INPUTUNION
-                    {
-                        ki = new NativeMethods.KEYBDINPUT
-                        {
-                            wScan = ch,
-                            dwFlags = NativeMethods.KEYEVENTF_UNICODE,
-                        },
-                    },
-                };
-                var up = new NativeMethods.INPUT
-                {
-                    type = NativeMethods.INPUT_KEYBOARD,
-                    u = new NativeMethods.INPUTUNION
-                    {
-                        ki = new NativeMethods.KEYBDINPUT
-                        {
-                            wScan = ch,
-                            dwFlags = NativeMethods.KEYEVENTF_UNICODE | NativeMethods.KEYEVENTF_KEYUP,
-                        },
-                    },
-                };
-                var r = NativeMethods.SendInput(2, [down, up], Marshal.SizeOf<NativeMethods.INPUT>());
-                if (r != 2) return false;
-                // The short pause keeps per-character events from piling up faster than the target
-                // consumes them.
-                Thread.Sleep(2);
-            }
-            return true;
-        }
-        catch { return false; }
-    }
-
-    private static NativeMethods.INPUT KeyInput(ushort vk, bool down) => new()
-    {
-        type = NativeMethods.INPUT_KEYBOARD,
-        u = new NativeMethods.INPUTUNION
-        {
-            ki = new NativeMethods.KEYBDINPUT
-            {
-                wVk = vk,
-                dwFlags = down ? 0U : NativeMethods.KEYEVENTF_KEYUP,
-            },
-        },
-    };
-
-    internal static bool RuntimeIdEquals(int[] a, int[] b)
-    {
-        // Arrays of different length never match, even if one is a prefix of the other.
-        if (a.Length != b.Length) return false;
-        for (var i = 0; i < a.Length; i++)
-            if (a[i] != b[i]) return false;
-        return true;
-    }
-
-    private static void Diag(string message) => WindowsSelectionCapture.Diag(message);
-    internal static string NormalizeForCompare(string text) =>
-        TextNormalization.Normalize(text).Replace("\r", "").Replace("\n", " ").Trim();
 }

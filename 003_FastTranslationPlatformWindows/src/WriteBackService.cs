@@ -28,7 +28,7 @@ public sealed class WriteBackService : IWriteBack
     public async Task<WriteBackOutcome> ReplaceAsync(
         CapturedSelection source,
         string replacement,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Empty text fails before the gate is taken or any input is sent.
         if (string.IsNullOrEmpty(replacement))
@@ -41,7 +41,7 @@ public sealed class WriteBackService : IWriteBack
         // clipboard.
         if (!CanVerifySource(source))
         {
-            return WriteBackOutcome.SelectionChanged;
+            return WriteBackOutcome.AbortedValidation;
         }
 
         // The gate stays held through the 400 ms clipboard restore in PasteOrTypeAsync, so no
@@ -69,10 +69,10 @@ public sealed class WriteBackService : IWriteBack
             if (NativeMethods.GetForegroundWindow() != (nint)source.SourceWindowHandle)
             {
                 Diag($"replace abort: fg={NativeMethods.GetForegroundWindow()} want={source.SourceWindowHandle}");
-                return WriteBackOutcome.FocusChanged;
+                return WriteBackOutcome.AbortedForeground;
             }
         }
-        catch { return WriteBackOutcome.FocusChanged; }
+        catch { return WriteBackOutcome.AbortedForeground; }
 
         Diag("replace: start");
 
@@ -85,13 +85,13 @@ public sealed class WriteBackService : IWriteBack
         // the text minus its latest change).
         if (!SelectionStillMatches(source))
         {
-            return WriteBackOutcome.SelectionChanged;
+            return WriteBackOutcome.AbortedValidation;
         }
 
         // A null caret makes every pre-input check compare the element and its text against the
         // capture, not a collapsed range.
         WriteBackOutcome typed = await PasteOrTypeAsync(source, replacement, null, cancellationToken);
-        if (typed != WriteBackOutcome.Success)
+        if (typed != WriteBackOutcome.Replaced)
         {
             return typed;
         }
@@ -103,7 +103,7 @@ public sealed class WriteBackService : IWriteBack
             return WriteBackOutcome.Failed;
         }
 
-        return WriteBackOutcome.Success;
+        return WriteBackOutcome.Replaced;
     }
 
     /// <summary>
@@ -112,7 +112,7 @@ public sealed class WriteBackService : IWriteBack
     public async Task<WriteBackOutcome> InsertAsync(
         CapturedSelection source,
         string text,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(text))
         {
@@ -121,7 +121,7 @@ public sealed class WriteBackService : IWriteBack
 
         if (!CanVerifySource(source))
         {
-            return WriteBackOutcome.SelectionChanged;
+            return WriteBackOutcome.AbortedValidation;
         }
 
         await ClipboardService.OperationGate.WaitAsync(cancellationToken);
@@ -147,17 +147,17 @@ public sealed class WriteBackService : IWriteBack
             if (NativeMethods.GetForegroundWindow() != (nint)source.SourceWindowHandle)
             {
                 Diag($"insert abort: fg={NativeMethods.GetForegroundWindow()} want={source.SourceWindowHandle}");
-                return WriteBackOutcome.FocusChanged;
+                return WriteBackOutcome.AbortedForeground;
             }
         }
-        catch { return WriteBackOutcome.FocusChanged; }
+        catch { return WriteBackOutcome.AbortedForeground; }
 
         // The caret is taken before any key is sent; a missing or mismatched selection aborts with
         // nothing typed.
         TextPatternRange? expectedCaret = ReadExpectedCaret(source);
         if (expectedCaret is null)
         {
-            return WriteBackOutcome.SelectionChanged;
+            return WriteBackOutcome.AbortedValidation;
         }
 
         if (!TrySelectCaret(expectedCaret))
@@ -188,7 +188,7 @@ public sealed class WriteBackService : IWriteBack
         }
 
         WriteBackOutcome typed = await PasteOrTypeAsync(source, text, expectedCaret, cancellationToken);
-        if (typed != WriteBackOutcome.Success)
+        if (typed != WriteBackOutcome.Replaced)
         {
             _log?.Invoke($"insert stopped: {typed}");
             return typed;
@@ -199,8 +199,8 @@ public sealed class WriteBackService : IWriteBack
             return WriteBackOutcome.Failed;
         }
 
-        // This is a separate outcome from Success, so callers can tell an insert from a replace.
-        return WriteBackOutcome.SuccessInserted;
+        // This is a separate outcome from Replaced, so callers can tell an insert from a replace.
+        return WriteBackOutcome.Inserted;
     }
 
     /// <summary>
@@ -243,7 +243,7 @@ public sealed class WriteBackService : IWriteBack
             // nothing is sent.
             if (!temporary.IsCurrent)
             {
-                return WriteBackOutcome.SelectionChanged;
+                return WriteBackOutcome.AbortedValidation;
             }
 
             NativeMethods.INPUT[] inputs =
@@ -258,7 +258,7 @@ public sealed class WriteBackService : IWriteBack
                 Marshal.SizeOf<NativeMethods.INPUT>());
             if (sent == inputs.Length)
             {
-                return WriteBackOutcome.Success;
+                return WriteBackOutcome.Replaced;
             }
 
             // Never follow a partial Ctrl+V with Unicode text. Only a wholly
@@ -421,14 +421,14 @@ public sealed class WriteBackService : IWriteBack
         // rather than SelectionChanged.
         if (NativeMethods.GetForegroundWindow() != (nint)source.SourceWindowHandle)
         {
-            return WriteBackOutcome.FocusChanged;
+            return WriteBackOutcome.AbortedForeground;
         }
 
         if (expectedCaret is null)
         {
             return FindFocusedTarget(source) is not null && SelectionStillMatches(source)
                 ? null
-                : WriteBackOutcome.SelectionChanged;
+                : WriteBackOutcome.AbortedValidation;
         }
 
         try
@@ -451,7 +451,7 @@ public sealed class WriteBackService : IWriteBack
             Diag("insert: collapsed UIA range unavailable");
         }
 
-        return WriteBackOutcome.SelectionChanged;
+        return WriteBackOutcome.AbortedValidation;
     }
 
     /// <summary>
@@ -476,14 +476,14 @@ public sealed class WriteBackService : IWriteBack
             cancellationToken.ThrowIfCancellationRequested();
             if (NativeMethods.GetForegroundWindow() != (nint)source.SourceWindowHandle)
             {
-                return WriteBackOutcome.FocusChanged;
+                return WriteBackOutcome.AbortedForeground;
             }
 
             // The foreground window and the source element are re-checked before every batch,
             // because focus can move mid-text.
             if (FindFocusedTarget(source) is null)
             {
-                return WriteBackOutcome.SelectionChanged;
+                return WriteBackOutcome.AbortedValidation;
             }
 
             // Batches let the target drain between chunks and avoid one huge
@@ -522,7 +522,7 @@ public sealed class WriteBackService : IWriteBack
             }
         }
 
-        return WriteBackOutcome.Success;
+        return WriteBackOutcome.Replaced;
     }
 
     /// <summary>
