@@ -36,7 +36,7 @@ public sealed class UiaSelectionReader
             for (var i = 0; i < 2 && element is not null; i++)
             {
                 var type = element.Current.ControlType;
-                if ((bool)element.GetCurrentPropertyValue(AutomationElement.IsTextPatternAvailableProperty)
+                if (element.GetCurrentPropertyValue(AutomationElement.IsTextPatternAvailableProperty) is true
                     || type == ControlType.Edit || type == ControlType.Document || type == ControlType.Text)
                     return true;
                 element = TreeWalker.ControlViewWalker.GetParent(element);
