@@ -96,8 +96,8 @@ public sealed class WriteBackService : IWriteBack
             return typed;
         }
 
-        // A paste the target never applied still returns Success from SendInput, so the text is
-        // read back before Success is reported.
+        // A paste the target never applied still counts as sent by SendInput, so the text is
+        // read back before Replaced is reported.
         if (!await VerifyLandedAsync(source.SourceWindowHandle, replacement, cancellationToken))
         {
             return WriteBackOutcome.Failed;
