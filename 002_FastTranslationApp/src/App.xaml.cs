@@ -1068,7 +1068,7 @@ public partial class App : Application, IResultPresenter
             text,
             Array.Empty<ScreenRect>(),
             point,
-            CaptureMethod.ClipboardFallback,
+            CaptureMethod.WordSelection,
             "FastTranslation",
             SpeechWindowHandle()));
     }
@@ -2230,9 +2230,9 @@ public partial class App : Application, IResultPresenter
         var options = new SpeechSessionOptions(
             16_000,
             _settings.SpeechMaxSentences,
-            SilenceMilliseconds: 500,
-            MaxPendingBatches: 2,
-            MaxInFlightBatches: 8);
+            DebounceMs: 500,
+            MaxConcurrency: 2,
+            QueueCapacity: 8);
         var subtitles = new SpeechTranscriptService(TranslateSpeechBatchAsync, options);
         var coordinator = new SpeechTranslationCoordinator(transport, subtitles);
         _speechTransport = transport;
@@ -2417,7 +2417,7 @@ public partial class App : Application, IResultPresenter
         var request = new TranslationRequest(
             text,
             "auto",
-            LanguageCatalog.ToApiName(_settings.SpeechTargetLanguage),
+            LanguageCatalog.ToApiName(LanguagePolicy.DetectTarget(text, _settings.SpeechTargetLanguage)),
             _settings.Model);
         var result = await _documentProvider!.TranslateAsync(request, cancellationToken)
             .ConfigureAwait(false);

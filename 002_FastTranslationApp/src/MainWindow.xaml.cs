@@ -43,11 +43,11 @@ public partial class MainWindow : Window
 
     public void SetSpeechQuota(string text) => _speechPage?.SetQuota(text);
 
-    public void SetSpeechState(string text, bool isError)
+    public void SetSpeechState(string text, bool failed = false)
     {
         _speechState = text;
-        _speechStateIsError = isError;
-        _speechPage?.SetState(text, isError);
+        _speechStateIsError = failed;
+        _speechPage?.SetState(text, failed);
     }
 
     private bool _suppressCaptureToggle;

@@ -10,6 +10,7 @@ public static class GatewayApp
         var app = builder.Build();
         app.UseWebSockets();
         // Each area maps its own paths here.
+        SpeechEndpoints.Map(app);
         return app;
     }
 }

@@ -9,7 +9,7 @@ public enum SpeechCoordinatorState
     Idle,
     Connecting,
     /// Listening.
-    Streaming,
+    Running,
     Finishing,
     Failed,
 }

@@ -17,8 +17,9 @@ namespace FastTranslation.App.Speech;
 /// Talks to the account gateway's <c>/asr</c> WebSocket: open with
 /// Authorization + X-FT-Device, send a JSON start text frame, binary PCM frames
 /// and a JSON stop text frame.
-/// Events from the service — <see cref="SpeechTransportKind.Session"/>,
-/// <c>Result</c>, <c>Usage</c>, <c>Error</c> — land on <see cref="Received"/>.
+/// Events from the service — <see cref="SpeechTransportKind.Ready"/>,
+/// <c>Sentence</c>, <c>Usage</c>, <c>Error</c> — land on <see cref="Received"/>;
+/// so does a socket that closes or drops before stop, as an Error.
 /// </summary>
 public sealed class GatewaySpeechTransport : ISpeechTransport, IAsyncDisposable
 {
@@ -28,6 +29,8 @@ public sealed class GatewaySpeechTransport : ISpeechTransport, IAsyncDisposable
     private readonly HttpClient? _sharedClient;
     private ClientWebSocket? _socket;
     private readonly CancellationTokenSource _closed = new();
+    private volatile bool _stopping;
+    private Task _pump = Task.CompletedTask;
 
     /// <param name="sharedClient">
     /// Optional caller-owned <see cref="HttpClient"/> used for the pre-flight HTTP
@@ -114,7 +117,7 @@ public sealed class GatewaySpeechTransport : ISpeechTransport, IAsyncDisposable
         // The receive loop runs unawaited. It catches cancellation and dropped connections itself,
         // so no exception from it goes unobserved. _socket is set first so SendAudioAsync and
         // StopAsync can reach the socket the pump reads from.
-        _ = PumpAsync(socket);
+        _pump = PumpAsync(socket);
 
         var start = "{\"type\":\"start\",\"sampleRate\":"
             + options.SourceRate.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
@@ -131,10 +134,14 @@ public sealed class GatewaySpeechTransport : ISpeechTransport, IAsyncDisposable
     {
         var socket = _socket;
         if (socket is null) return;
+        _stopping = true;
         try
         {
             const string stop = "{\"type\":\"stop\"}";
             await SendTextAsync(socket, stop, ct).ConfigureAwait(false);
+            // The service answers stop with its last sentences and usage, then closes. The pump
+            // reads them first: a close handshake started meanwhile would discard them.
+            await _pump.WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false);
             // The close handshake is not given a token. WaitAsync caps the wait at 2 seconds and
             // throws TimeoutException, which the filter below absorbs, so StopAsync cannot hang on
             // an unresponsive service.
@@ -227,8 +234,12 @@ public sealed class GatewaySpeechTransport : ISpeechTransport, IAsyncDisposable
                 {
                     result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), _closed.Token)
                         .ConfigureAwait(false);
-                    // A Close frame ends the pump without raising any event to Received.
-                    if (result.MessageType == WebSocketMessageType.Close) return;
+                    // A Close frame ends the pump; before stop it is reported like a drop.
+                    if (result.MessageType == WebSocketMessageType.Close)
+                    {
+                        ReportDropped();
+                        return;
+                    }
                     message.Write(buffer, 0, result.Count);
                 } while (!result.EndOfMessage);
 
@@ -249,7 +260,14 @@ public sealed class GatewaySpeechTransport : ISpeechTransport, IAsyncDisposable
         catch (WebSocketException)
         {
             // Connection dropped; nothing else to clean up here.
+            ReportDropped();
         }
+    }
+
+    private void ReportDropped()
+    {
+        if (!_stopping && !_closed.IsCancellationRequested)
+            Received?.Invoke(new SpeechTransportEvent(SpeechTransportKind.Error, 0, "", false, 0, "connection_closed", "语音连接已断开，请重新开始"));
     }
 
     private static async Task SendTextAsync(ClientWebSocket socket, string text, CancellationToken ct)
@@ -272,7 +290,7 @@ public sealed class GatewaySpeechTransport : ISpeechTransport, IAsyncDisposable
             switch (typeElement.GetString())
             {
                 case "ready":
-                    evt = new SpeechTransportEvent(SpeechTransportKind.Session, 0, "", false, 0, "", "");
+                    evt = new SpeechTransportEvent(SpeechTransportKind.Ready, 0, "", false, 0, "", "");
                     return true;
                 case "sentence":
                     var id = root.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.Number ? idEl.GetInt32() : 0;
@@ -280,7 +298,7 @@ public sealed class GatewaySpeechTransport : ISpeechTransport, IAsyncDisposable
                     // Only a JSON true marks a result final. A missing field, false, or the string
                     // "true" all give a partial result.
                     var isFinal = root.TryGetProperty("final", out var finalEl) && finalEl.ValueKind == JsonValueKind.True;
-                    evt = new SpeechTransportEvent(SpeechTransportKind.Result, id, text, isFinal, 0, "", "");
+                    evt = new SpeechTransportEvent(SpeechTransportKind.Sentence, id, text, isFinal, 0, "", "");
                     return true;
                 case "usage":
                     var seconds = root.TryGetProperty("seconds", out var secEl) && secEl.ValueKind == JsonValueKind.Number ? secEl.GetDouble() : 0d;
