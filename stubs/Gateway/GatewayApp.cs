@@ -11,6 +11,7 @@ public static class GatewayApp
         app.UseWebSockets();
         // Each area maps its own paths here.
         app.MapTranslation();
+        SpeechEndpoints.Map(app);
         return app;
     }
 }
