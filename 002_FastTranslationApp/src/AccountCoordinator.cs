@@ -21,13 +21,13 @@ namespace FastTranslation.App
         private AccountSession? _session;
         private readonly SemaphoreSlim _gate = new(1, 1);
 
-        /// <param name="notes">nullable so builds without a notes endpoint configured simply don't
+        /// <param name="notesClient">nullable so builds without a notes endpoint configured simply don't
         /// offer vocabulary notebooks, instead of failing at startup</param>
         public AccountCoordinator(AccountApiClient client, ISecretStore secrets, string? deviceFingerprint = null,
-            NotesApiClient? notes = null)
+            NotesApiClient? notesClient = null)
         {
             _client = client;
-            _notes = notes;
+            _notes = notesClient;
             _store = new AccountSessionStore(secrets);
             // A blank or whitespace fingerprint counts as absent, so the identity persisted in the
             // secret store is used and the device stays the same across runs.
@@ -35,12 +35,22 @@ namespace FastTranslation.App
                 ? DeviceIdentity.LoadOrCreate(secrets)
                 : deviceFingerprint!;
             _deviceName = DeviceIdentity.MachineName;
+            // Built here, on the UI thread, so its dispatcher is the UI one.
+            UsageRefresh = new AccountUsageRefresh(this);
         }
 
         public AccountSession? Session => _session;
         public bool IsSignedIn => _session is not null;
         public string BaseUrl => _client.BaseUrl;
         public string DeviceFingerprint => _deviceFingerprint;
+
+        /// <summary>
+        /// Changes whenever the signed-in identity is set or cleared, never on a token refresh, so
+        /// a reply that arrives for a previous account can be told apart and dropped.
+        /// </summary>
+        public long SessionGeneration { get; private set; }
+
+        internal AccountUsageRefresh UsageRefresh { get; }
 
         /// <summary>
         /// The token every authenticated call should carry, with a refresh performed first when it
@@ -121,7 +131,7 @@ namespace FastTranslation.App
                 }
                 // Anything that is NOT an auth/device rejection means the network is down but the
                 // stored session is fine
-                if (check.Error!.Code != AccountErrorCode.SessionInvalid)
+                if (check.Error!.Code != AccountErrorCode.Unauthorized)
                 {
                     // The restored session stays in place with its cached profile, and no error is
                     // reported, so an offline start still appears signed in.
@@ -146,7 +156,7 @@ namespace FastTranslation.App
             // Only a refused refresh token ends the session. A dropped connection or a server hiccup
             // leaves it intact, because the token may well still be valid and the next attempt could
             // succeed - signing the user out over a transient error would be far worse
-            if (result.Error!.Code is AccountErrorCode.SessionInvalid or AccountErrorCode.DeviceLimitReached)
+            if (result.Error!.Code is AccountErrorCode.Unauthorized or AccountErrorCode.DeviceLimit)
             {
                 _store.Clear();
                 SetSession(null);
@@ -173,7 +183,7 @@ namespace FastTranslation.App
             return result;
         }
 
-        public async Task<AccountApiResult<AccountSignIn>> RegisterAsync(string email, string password, string code,
+        public async Task<AccountApiResult<AccountSignIn>> RegisterAsync(string email, string password, string? code,
             CancellationToken cancellationToken)
         {
             var result = await _client.RegisterAsync(email, password, code, _deviceFingerprint, _deviceName,
@@ -293,39 +303,39 @@ namespace FastTranslation.App
 
         // -- Notebook ----------------------------------------------------------
 
-        public Task<AccountApiResult<Note>> SaveNoteAsync(NoteKind? kind, string sourceText, string targetText, string sourceLang, string targetLang,
-            string? model, string? originApp, CancellationToken cancellationToken, DictionaryEntry? dictionary = null) =>
+        public Task<AccountApiResult<Note>> SaveNoteAsync(NoteKind? kind, string source, string target, string sourceLanguage, string targetLanguage,
+            string? model, string? originApp = null, CancellationToken cancellationToken = default, DictionaryEntry? dictionary = null) =>
             _notes is null
-                ? Task.FromResult(AccountApiResult<Note>.Fail(AccountErrorCode.SessionRequired))
-                : WithSessionAsync(token => _notes.SaveAsync(token, kind, sourceText, targetText,
-                    sourceLang, targetLang, model, originApp, cancellationToken, dictionary), cancellationToken);
+                ? Task.FromResult(AccountApiResult<Note>.Fail(AccountErrorCode.NotSignedIn))
+                : WithSessionAsync(token => _notes.SaveAsync(token, kind, source, target,
+                    sourceLanguage, targetLanguage, model, originApp, cancellationToken, dictionary), cancellationToken);
 
         public Task<AccountApiResult<NotePage>> ListNotesAsync(NoteKind? kind, string query, int limit, int offset,
             CancellationToken cancellationToken) =>
             _notes is null
-                ? Task.FromResult(AccountApiResult<NotePage>.Fail(AccountErrorCode.SessionRequired))
+                ? Task.FromResult(AccountApiResult<NotePage>.Fail(AccountErrorCode.NotSignedIn))
                 : WithSessionAsync(token => _notes.ListAsync(token, kind, query, limit, offset, cancellationToken), cancellationToken);
 
-        public Task<AccountApiResult<Note>> UpdateNoteAsync(Guid id, NoteKind? kind, string note,
-            CancellationToken cancellationToken) =>
+        public Task<AccountApiResult<Note>> UpdateNoteAsync(Guid id, NoteKind? kind = null, string? annotation = null,
+            CancellationToken cancellationToken = default) =>
             _notes is null
-                ? Task.FromResult(AccountApiResult<Note>.Fail(AccountErrorCode.SessionRequired))
-                : WithSessionAsync(token => _notes.UpdateAsync(token, id, kind, note, cancellationToken), cancellationToken);
+                ? Task.FromResult(AccountApiResult<Note>.Fail(AccountErrorCode.NotSignedIn))
+                : WithSessionAsync(token => _notes.UpdateAsync(token, id, kind, annotation, cancellationToken), cancellationToken);
 
-        public Task<AccountApiResult<NoteDeleted>> DeleteNoteAsync(Guid id, CancellationToken cancellationToken) =>
+        public Task<AccountApiResult<NoteDeleted>> DeleteNoteAsync(Guid id, CancellationToken cancellationToken = default) =>
             _notes is null
-                ? Task.FromResult(AccountApiResult<NoteDeleted>.Fail(AccountErrorCode.SessionRequired))
+                ? Task.FromResult(AccountApiResult<NoteDeleted>.Fail(AccountErrorCode.NotSignedIn))
                 : WithSessionAsync(token => _notes.DeleteAsync(token, id, cancellationToken), cancellationToken);
 
         public Task<AccountApiResult<ReviewQueue>> ReviewQueueAsync(long dayStart, int newLimit, int limit,
-            CancellationToken cancellationToken) =>
+            CancellationToken cancellationToken = default) =>
             _notes is null
-                ? Task.FromResult(AccountApiResult<ReviewQueue>.Fail(AccountErrorCode.SessionRequired))
+                ? Task.FromResult(AccountApiResult<ReviewQueue>.Fail(AccountErrorCode.NotSignedIn))
                 : WithSessionAsync(token => _notes.ReviewQueueAsync(token, dayStart, newLimit, limit, cancellationToken), cancellationToken);
 
-        public Task<AccountApiResult<Note>> GradeNoteAsync(Guid id, ReviewGrade grade, CancellationToken cancellationToken) =>
+        public Task<AccountApiResult<Note>> GradeNoteAsync(Guid id, ReviewGrade grade, CancellationToken cancellationToken = default) =>
             _notes is null
-                ? Task.FromResult(AccountApiResult<Note>.Fail(AccountErrorCode.SessionRequired))
+                ? Task.FromResult(AccountApiResult<Note>.Fail(AccountErrorCode.NotSignedIn))
                 : WithSessionAsync(token => _notes.GradeAsync(token, id, grade, cancellationToken), cancellationToken);
 
         public async Task SignOutAsync(CancellationToken cancellationToken)
@@ -352,12 +362,12 @@ namespace FastTranslation.App
             where T : class
         {
             var session = _session;
-            if (session is null) return AccountApiResult<T>.Fail(AccountErrorCode.SessionRequired);
+            if (session is null) return AccountApiResult<T>.Fail(AccountErrorCode.NotSignedIn);
 
             var first = await call(session.AccessToken).ConfigureAwait(true);
-            // Only SessionInvalid triggers the retry; success and every other error go back to the
+            // Only Unauthorized triggers the retry; success and every other error go back to the
             // caller unchanged.
-            if (first.Error?.Code != AccountErrorCode.SessionInvalid)
+            if (first.Error?.Code != AccountErrorCode.Unauthorized)
             {
                 return first;
             }
@@ -366,12 +376,12 @@ namespace FastTranslation.App
             try
             {
                 var current = _session;
-                if (current is null) return AccountApiResult<T>.Fail(AccountErrorCode.SessionRequired);
+                if (current is null) return AccountApiResult<T>.Fail(AccountErrorCode.NotSignedIn);
 
                 // Another caller may already have refreshed while we waited on the gate
                 if (!ReferenceEquals(current, session))
                 {
-                    // This retry's result is returned as is, even if it is SessionInvalid again,
+                    // This retry's result is returned as is, even if it is Unauthorized again,
                     // so a call is attempted at most twice.
                     return await call(current.AccessToken).ConfigureAwait(true);
                 }
@@ -388,7 +398,7 @@ namespace FastTranslation.App
                 // variable still holds the old token.
                 var retryToken = _session?.AccessToken;
                 return retryToken is null
-                    ? AccountApiResult<T>.Fail(AccountErrorCode.SessionRequired)
+                    ? AccountApiResult<T>.Fail(AccountErrorCode.NotSignedIn)
                     : await call(retryToken).ConfigureAwait(true);
             }
             finally
@@ -411,7 +421,13 @@ namespace FastTranslation.App
         {
             // Changed fires on every assignment, including setting null twice or re-setting the
             // same session, so handlers must tolerate repeats.
+            var identityChanged = _session?.Profile.Id != session?.Profile.Id;
             _session = session;
+            if (identityChanged)
+            {
+                SessionGeneration++;
+                UsageRefresh.Reset();
+            }
             Changed?.Invoke();
         }
     }

@@ -69,13 +69,19 @@ internal sealed class AccountUsageRefresh
         catch (Exception e)
         {
             App.Trace($"account usage: {e.GetType().Name}");
-            // Any exception becomes ConnectionFailed, so ButtonText offers a retry.
-            result = AccountApiResult<AccountUsage>.Fail(AccountErrorCode.ConnectionFailed);
+            // Any exception becomes Network, so ButtonText offers a retry.
+            result = AccountApiResult<AccountUsage>.Fail(AccountErrorCode.Network);
         }
         // Drop the result if Reset ran or the session generation or plan changed during the await,
-        // so a late reply never overwrites the new account state.
+        // so a late reply never overwrites the new account state. Without a Reset this request
+        // still owns IsLoading and must clear it, or the refresh button stays disabled.
         if (_revision != revision || scope != (_account.SessionGeneration, _account.Session?.Profile.Plan))
         {
+            if (_revision == revision)
+            {
+                IsLoading = false;
+                Changed?.Invoke();
+            }
             return;
         }
         Result = result;

@@ -1154,7 +1154,7 @@ public partial class App : Application, IResultPresenter
                 return;
             if (result.Succeeded)
                 ToastWindow.ShowNoteSaved(result.Value!.Kind);
-            else if (result.Error.Code == AccountErrorCode.DeviceLimitReached)
+            else if (result.Error.Code == AccountErrorCode.DeviceLimit)
                 ToastWindow.Show(result.Error.Display, "查看套餐", () => ShowPage(MainPageId.Plan));
             else
                 ToastWindow.Show(result.Error.Display);
@@ -1457,7 +1457,7 @@ public partial class App : Application, IResultPresenter
                 _imageWindow?.MarkSaved();
                 ToastWindow.ShowNoteSaved(result.Value!.Kind);
             }
-            else if (result.Error.Code == AccountErrorCode.DeviceLimitReached)
+            else if (result.Error.Code == AccountErrorCode.DeviceLimit)
             {
                 _imageWindow?.ShowSaveError(result.Error.Display);
                 _tray?.ShowBalloon("Fast Translation", result.Error.Display);
@@ -1560,7 +1560,7 @@ public partial class App : Application, IResultPresenter
             }
             else if (stillVisible)
             {
-                if (result.Error.Code == AccountErrorCode.DeviceLimitReached)
+                if (result.Error.Code == AccountErrorCode.DeviceLimit)
                 {
                     _card?.ShowNotice(result.Error.Display);
                     ShowAccount();

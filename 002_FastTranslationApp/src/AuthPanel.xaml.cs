@@ -364,12 +364,12 @@ public sealed partial class AuthPanel : UserControl
     }
 
     /// <summary>
-    /// Only InvalidVerificationCode gets a local message pointing to resend. Every other error
+    /// Only Verification gets a local message pointing to resend. Every other error
     /// shows its own Display text.
     /// </summary>
     private static string RegisterError(AccountError error)
     {
-        if (error.Code == AccountErrorCode.InvalidVerificationCode)
+        if (error.Code == AccountErrorCode.Verification)
         {
             return "验证码不正确或已过期，点「获取验证码」重新发送。";
         }

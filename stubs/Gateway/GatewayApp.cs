@@ -10,6 +10,8 @@ public static class GatewayApp
         var app = builder.Build();
         app.UseWebSockets();
         // Each area maps its own paths here.
+        AccountEndpoints.Map(app);
+        NotesEndpoints.Map(app);
         return app;
     }
 }

@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace FastTranslation.Stubs.Gateway;
 
 /// <summary>The stand-in's in-memory users and tokens, shared by every area it serves.</summary>
-public sealed class GatewayState
+public sealed partial class GatewayState
 {
     public ConcurrentDictionary<string, GatewayUser> Users { get; } = new(StringComparer.OrdinalIgnoreCase);
 
@@ -35,7 +35,7 @@ public sealed class GatewayState
     }
 }
 
-public sealed class GatewayUser(Guid id, string email, string password)
+public sealed partial class GatewayUser(Guid id, string email, string password)
 {
     public Guid Id { get; } = id;
 

@@ -69,6 +69,13 @@ public sealed record Note(
         }
     }
 
+    /// <summary>列表里的原文/译文预览:换行压成一个空格,只占一行。</summary>
+    public string PreviewSource => OneLine(SourceText);
+    public string PreviewTarget => OneLine(TargetText);
+
+    private static string OneLine(string text) =>
+        string.Join(' ', text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+
     /// <summary>是不是"该复习了"(已排期且到期日不晚于今天)。</summary>
     public bool DueNow => Stage != 0 && DueAt != 0 && DateTimeOffset.FromUnixTimeSeconds(DueAt).ToLocalTime().Date <= DateTimeOffset.Now.Date;
 

@@ -241,7 +241,7 @@ public partial class AccountPage : UserControl
             if (_deviceLoadVersion == version && _account.SessionGeneration == generation)
             {
                 // Any exception is shown to the user as the offline error.
-                RenderDevices(AccountApiResult<AccountDeviceList>.Fail(AccountErrorCode.Offline));
+                RenderDevices(AccountApiResult<AccountDeviceList>.Fail(AccountErrorCode.Network));
             }
         }
         finally

@@ -206,7 +206,7 @@ public partial class MainPage : UserControl
                 sourceLanguage: string.IsNullOrWhiteSpace(settings.SourceLanguage) ? "auto" : settings.SourceLanguage,
                 targetLanguage: string.IsNullOrWhiteSpace(settings.TargetLanguage) ? "auto" : settings.TargetLanguage,
                 model: settings.Model,
-                explanation: string.Empty,
+                originApp: string.Empty,
                 dictionary: _lastDictionary);
             var sameResult = resultGeneration == _resultGeneration;
             if (accountGeneration != _account.SessionGeneration)
@@ -238,8 +238,8 @@ public partial class MainPage : UserControl
                 // button now. Don't flip it here, and skip the sign-in/plan redirect too (the
                 // user already moved on to a different result).
             }
-            else if (saveResult.Error.Code == AccountErrorCode.SessionExpired ||
-                     saveResult.Error.Code == AccountErrorCode.PlanLimit)
+            else if (saveResult.Error.Code == AccountErrorCode.Unauthorized ||
+                     saveResult.Error.Code == AccountErrorCode.SubscriptionRequired)
             {
                 // The button is restored so the same pair can be saved again after sign-in or a
                 // plan change.

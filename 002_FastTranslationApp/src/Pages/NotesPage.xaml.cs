@@ -249,12 +249,12 @@ public partial class NotesPage : UserControl
         _suppressKindChange = true;
         try
         {
-            // Indices follow the KindCombo item order: New, Favorite, Mistake. Any other kind
+            // Indices follow the KindCombo item order: Word, Phrase, Sentence. Any other kind
             // lands on the last item.
             KindCombo.SelectedIndex = note.Kind switch
             {
-                NoteKind.New => 0,
-                NoteKind.Favorite => 1,
+                NoteKind.Word => 0,
+                NoteKind.Phrase => 1,
                 _ => 2,
             };
         }

@@ -390,7 +390,7 @@ public partial class PlanPage : UserControl
             }
             // Only "no pending order" leads on to creating one; any other lookup failure stops
             // here.
-            if (existing.Error.Code != AccountErrorCode.NoPendingOrder)
+            if (existing.Error.Code != AccountErrorCode.OrderMissing)
             {
                 SubscribeHint.Text = existing.Error.Display;
                 return;
@@ -407,7 +407,7 @@ public partial class PlanPage : UserControl
             }
             // Another order can appear between the check above and this create; it is fetched and
             // shown. If that fetch fails, the create error below is shown instead.
-            if (created.Error.Code == AccountErrorCode.PendingOrderExists)
+            if (created.Error.Code == AccountErrorCode.OrderPending)
             {
                 AccountApiResult<AccountOrder> stored =
                     await _account.GetCurrentOrderAsync(CancellationToken.None);
