@@ -9,7 +9,7 @@ namespace FastTranslation.Core.Account;
 /// </summary>
 public static class DeviceIdentity
 {
-    public const string SecretName = "device-fingerprint";
+    private const string SecretName = "device-fingerprint";
 
     public static string MachineName => Environment.MachineName;
 
