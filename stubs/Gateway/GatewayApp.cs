@@ -12,6 +12,8 @@ public static class GatewayApp
         // Each area maps its own paths here.
         app.MapTranslation();
         SpeechEndpoints.Map(app);
+        AccountEndpoints.Map(app);
+        NotesEndpoints.Map(app);
         return app;
     }
 }
