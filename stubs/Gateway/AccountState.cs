@@ -1,3 +1,4 @@
+// STAND-IN state (stubs/Gateway, see Program.cs): the in-memory accounts, sessions, devices, orders and notes.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using FastTranslation.Core.Account;

@@ -1,3 +1,4 @@
+// STAND-IN (stubs/Gateway, see Program.cs): builds the in-memory stand-in for the product's backend.
 namespace FastTranslation.Stubs.Gateway;
 
 /// <summary>Builds the stand-in server; the tests start it the same way on a loopback port.</summary>

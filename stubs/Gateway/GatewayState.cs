@@ -1,3 +1,4 @@
+// STAND-IN state (stubs/Gateway, see Program.cs): users, access tokens and usage counters, in memory.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 
