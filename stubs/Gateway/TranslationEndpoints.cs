@@ -13,9 +13,6 @@ namespace FastTranslation.Stubs.Gateway;
 
 public static class TranslationEndpoints
 {
-    /// <summary>Characters an account may have translated before the gateway answers quota_exhausted.</summary>
-    public const long CharacterAllowance = 100_000;
-
     public static void MapTranslation(this WebApplication app)
     {
         // Finished picture tasks by id: the owner and the marked picture.
@@ -85,7 +82,7 @@ public static class TranslationEndpoints
         var user = state.UserFor(request);
         if (user is null)
             return (null, Error(401, "unauthorized", "invalid or expired token"));
-        if (counted && Interlocked.Read(ref user.CharactersUsed) >= CharacterAllowance)
+        if (counted && user.Usage().RemainingMonthlyChars <= 0)
             return (null, Error(402, "quota_exhausted", "本月额度已用完"));
         return (user, null);
     }

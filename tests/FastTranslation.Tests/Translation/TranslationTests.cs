@@ -75,7 +75,7 @@ public sealed class TranslationTests : IClassFixture<GatewayFixture>
     public async Task QuotaOutFallsToTheOwnKeyOnlyWhenOneIsSet(bool ownKeySet)
     {
         var (account, token) = SignIn();
-        account.CharactersUsed = TranslationEndpoints.CharacterAllowance;
+        account.CharactersUsed = GatewayUser.QuotaMonthly;
         var (_, key) = SignIn();
         using var own = new QwenMtProvider(() => ownKeySet ? key : null, new QwenMtOptions { BaseUrl = _gateway.BaseUrl + "/v1" });
         var provider = new GatewayTranslationProvider(Gateway(token), own);
@@ -91,7 +91,7 @@ public sealed class TranslationTests : IClassFixture<GatewayFixture>
         {
             Assert.Equal(TranslationErrorCode.QuotaExhausted, result.Error?.Code);
         }
-        Assert.Equal(TranslationEndpoints.CharacterAllowance, account.CharactersUsed);
+        Assert.Equal(GatewayUser.QuotaMonthly, account.CharactersUsed);
     }
 
     [Fact]
