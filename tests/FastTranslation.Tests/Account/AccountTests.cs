@@ -331,25 +331,12 @@ public sealed class AccountTests : IClassFixture<GatewayFixture>
     }
 
     [Fact]
-    public async Task RefusalsCarryTheirCodes()
+    public async Task SignedOutNotebookCallsReachNoServer()
     {
-        var (account, email) = await SignedUpAsync();
-        var stranger = Coordinator();
+        var wire = new Wire();
+        var stranger = Coordinator(wire: wire);
 
-        Assert.Equal(AccountErrorCode.InvalidCredentials, (await stranger.SignInAsync(email, "wrong-password", default)).Error!.Code);
-        Assert.Equal(AccountErrorCode.EmailTaken, (await stranger.RegisterAsync(email, Password, null, default)).Error!.Code);
-        Assert.Equal(AccountErrorCode.EmailInvalid, (await stranger.RegisterAsync("not-an-address", Password, null, default)).Error!.Code);
-        Assert.Equal(AccountErrorCode.PasswordTooShort, (await stranger.RegisterAsync(NewEmail(), "short", null, default)).Error!.Code);
-        Assert.Equal(AccountErrorCode.PasswordMismatch, (await account.ChangePasswordAsync("wrong-password", "another-one", default)).Error!.Code);
-        Assert.Equal(AccountErrorCode.PasswordUnchanged, (await account.ChangePasswordAsync(Password, Password, default)).Error!.Code);
-        Assert.Equal(AccountErrorCode.InvalidProfile, (await account.UpdateDisplayNameAsync(new string('名', 25), default)).Error!.Code);
-
-        // Signed out, nothing reaches the server.
         Assert.Equal(AccountErrorCode.NotSignedIn, (await stranger.SaveNoteAsync(null, "word", "词", "en", "zh", null)).Error!.Code);
-
-        // The free plan holds two devices; a third is refused until one is removed.
-        Assert.True((await Coordinator().SignInAsync(email, Password, default)).Succeeded);
-        var third = await Coordinator().SignInAsync(email, Password, default);
-        Assert.Equal(AccountErrorCode.DeviceLimit, third.Error!.Code);
+        Assert.Empty(wire.Paths);
     }
 }

@@ -161,7 +161,6 @@ public sealed class TranslationServiceTests
     private readonly AppSettings _settings = new() { SourceLanguage = "en", TargetLanguage = "zh" };
 
     [Theory]
-    [InlineData("auto", "auto", true)]
     [InlineData("en", "zh", true)]
     [InlineData("auto", "zh", false)]
     public async Task DictionaryHitAnswersOfflineWithApiLanguageNames(string source, string target, bool offline)

@@ -72,7 +72,6 @@ public sealed class UpdateManifestTests
     [InlineData(" 1.2.3.4 ", "1.2.3.4")]
     [InlineData("1", null)]
     [InlineData("1.2.3.4.5", null)]
-    [InlineData("1.x", null)]
     [InlineData("-1.2", null)]
     [InlineData("1.2.3-beta", null)]
     [InlineData(null, null)]

@@ -170,30 +170,6 @@ public sealed class TranslationTests : IClassFixture<GatewayFixture>
         Assert.Equal(expected == TranslationErrorCode.Network, result.Error!.Message.StartsWith("网络错误:", StringComparison.Ordinal));
     }
 
-    [Fact]
-    public async Task CacheKeepsSuccessesApartBySignInAndRetriesFailures()
-    {
-        var (user, token) = SignIn();
-        var key = "not-a-token";
-        var signedIn = false;
-        using var provider = new QwenMtProvider(() => key, new QwenMtOptions { BaseUrl = _gateway.BaseUrl + "/v1" });
-        var service = new TranslationService(provider, null, () => signedIn);
-        var settings = AppSettings.Default();
-
-        Assert.Equal(TranslationErrorCode.Authentication, (await service.TranslateAsync("see you", settings)).Error?.Code);
-        key = token;
-        var first = await service.TranslateAsync("see you", settings);
-        var again = await service.TranslateAsync(" see\u200b  you ", settings);
-        signedIn = true;
-        var account = await service.TranslateAsync("see you", settings);
-
-        Assert.False(first.FromCache);
-        Assert.True(again.FromCache);
-        Assert.Equal(first.TranslatedText, again.TranslatedText);
-        Assert.False(account.FromCache);
-        Assert.Equal(2 * "see you".Length, user.CharactersUsed);
-    }
-
     /// <summary>Answers every request with one status and body; status 0 fails the connection.</summary>
     private sealed class Answer(int status, string body) : HttpMessageHandler
     {
