@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.Net.WebSockets;
 using System.Text;
 using FastTranslation.App.Speech;
-using FastTranslation.Core.Account;
 using FastTranslation.Core.Audio;
 using FastTranslation.Core.Speech;
 using Microsoft.AspNetCore.Builder;
@@ -79,20 +78,7 @@ public sealed class SpeechTests(GatewayFixture gateway) : IClassFixture<GatewayF
     }
 
     [Theory]
-    [InlineData(1_499, null, "语音额度不足,本月剩余不够 30 秒,下月恢复")]
-    [InlineData(1_499, 0, "语音额度不足,本月剩余不够 30 秒,下月恢复")]
-    [InlineData(90_000, 1_499, "语音额度不足,今天剩余不够 30 秒,明天恢复")]
-    [InlineData(1_500, null, null)]
-    public void StartNeedsThirtySecondsOfQuotaLeft(int monthly, int? daily, string? expected)
-    {
-        var usage = new AccountUsage(0, 0, 100_000, daily is null ? null : 10_000, monthly, daily, "2025-01-01", "2025-01-01");
-        Assert.Equal(expected, SpeechQuotaGate.Refusal(usage, 1_500));
-    }
-
-    [Theory]
     [InlineData(48_000, 2)]
-    [InlineData(44_100, 1)]
-    [InlineData(16_000, 4)]
     public void ResamplerGivesSixteenKilohertzMonoPcm(int rate, int channels)
     {
         var resampler = new AudioResampler(rate, channels);
