@@ -417,8 +417,8 @@ public sealed class WriteBackService : IWriteBack
     private WriteBackOutcome? ValidateInputTarget(
         CapturedSelection source, TextPatternRange? expectedCaret)
     {
-        // This runs before the caret branch, so a foreground change is reported as FocusChanged
-        // rather than SelectionChanged.
+        // This runs before the caret branch, so a foreground change is reported as AbortedForeground
+        // rather than AbortedValidation.
         if (NativeMethods.GetForegroundWindow() != (nint)source.SourceWindowHandle)
         {
             return WriteBackOutcome.AbortedForeground;
@@ -435,7 +435,7 @@ public sealed class WriteBackService : IWriteBack
         {
             TextPatternRange? current = ReadFocusedRange(source);
             // Only a selection whose start and end both equal the expected caret passes. A
-            // selection that was extended or moved falls through to SelectionChanged.
+            // selection that was extended or moved falls through to AbortedValidation.
             if (current is not null &&
                 current.CompareEndpoints(TextPatternRangeEndpoint.Start, expectedCaret,
                     TextPatternRangeEndpoint.Start) == 0 &&
