@@ -48,8 +48,8 @@ public sealed class DocumentTranslationCoordinator
     /// </summary>
     public async Task<DocumentPreview?> PreviewAsync(string path, CancellationToken cancellationToken)
     {
-        var segments = await LoadAsync(path, cancellationToken).ConfigureAwait(false);
-        if (segments is null) return null;
+        var loaded = await LoadAsync(path, cancellationToken).ConfigureAwait(false);
+        if (loaded is not (_, var segments)) return null;
         return new DocumentPreview(segments.Count, PendingChars(segments));
     }
 
@@ -59,8 +59,8 @@ public sealed class DocumentTranslationCoordinator
     /// </summary>
     public async Task RunAsync(string path, string targetLanguage, int? remainingChars, CancellationToken cancellationToken)
     {
-        var segments = await LoadAsync(path, cancellationToken).ConfigureAwait(false);
-        if (segments is null) return;
+        var loaded = await LoadAsync(path, cancellationToken).ConfigureAwait(false);
+        if (loaded is not (var translator, var segments)) return;
         var needed = PendingChars(segments);
         if (remainingChars is int remaining && needed > remaining)
         {
@@ -109,7 +109,7 @@ public sealed class DocumentTranslationCoordinator
 
             cancellationToken.ThrowIfCancellationRequested();
             var outputPath = OutputPathFor(path, targetLanguage);
-            await _translatorFor(FormatOf(path)).WriteBackAsync(path, outputPath, segments, cancellationToken)
+            await translator.WriteBackAsync(path, outputPath, segments, cancellationToken)
                 .ConfigureAwait(false);
             var translated = segments.Where(s => s.Status == SegmentStatus.Done).ToList();
             var failed = segments.Where(s => s.Status == SegmentStatus.Failed).ToList();
@@ -138,7 +138,9 @@ public sealed class DocumentTranslationCoordinator
         return Path.Combine(folder, Path.GetFileNameWithoutExtension(path) + "." + targetLanguage + Path.GetExtension(path));
     }
 
-    private async Task<IReadOnlyList<DocumentSegment>?> LoadAsync(string path, CancellationToken cancellationToken)
+    /// <summary>The format's translator and the segments it read; null when the file can't be read.</summary>
+    private async Task<(IDocumentTranslator Translator, IReadOnlyList<DocumentSegment> Segments)?> LoadAsync(
+        string path, CancellationToken cancellationToken)
     {
         if (!DocumentFormats.TryFromPath(path, out var format))
         {
@@ -148,7 +150,8 @@ public sealed class DocumentTranslationCoordinator
 
         try
         {
-            return await _translatorFor(format).LoadAsync(path, cancellationToken).ConfigureAwait(false);
+            var translator = _translatorFor(format);
+            return (translator, await translator.LoadAsync(path, cancellationToken).ConfigureAwait(false));
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -161,9 +164,6 @@ public sealed class DocumentTranslationCoordinator
             return null;
         }
     }
-
-    private static DocumentFormat FormatOf(string path) =>
-        DocumentFormats.TryFromPath(path, out var format) ? format : DocumentFormat.Docx;
 
     private static int PendingChars(IReadOnlyList<DocumentSegment> segments) =>
         segments.Where(s => s.Status == SegmentStatus.Pending).Sum(s => s.Source.Length);
@@ -179,6 +179,6 @@ public sealed class DocumentTranslationCoordinator
         _trace?.Invoke("document: " + line);
         if (_logPath is null) return;
         try { File.AppendAllText(_logPath, DateTimeOffset.Now.ToString("O", CultureInfo.InvariantCulture) + " " + line + Environment.NewLine); }
-        catch (IOException e) { _ = e; }
+        catch (IOException) { }
     }
 }
