@@ -85,6 +85,10 @@ internal sealed class QwenCall : IDisposable
         return document.RootElement.Clone();
     }
 
+    /// <summary>The first choice's message text of a chat-completions answer.</summary>
+    public static string ChatAnswer(JsonElement body) =>
+        body.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString() ?? string.Empty;
+
     /// <summary>
     /// The error code in the body decides first (OpenAI shape <c>{"error":{"code"}}</c> or DashScope's
     /// <c>{"code"}</c>), then the status.

@@ -44,7 +44,7 @@ public sealed class QwenMtProvider : ITranslationProvider, IDisposable
                 messages = new[] { new { role = "user", content = request.Text } },
                 translation_options = new { source_lang = request.SourceLanguage, target_lang = request.TargetLanguage },
             }, timeout.Token).ConfigureAwait(false);
-            var text = body.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString() ?? string.Empty;
+            var text = QwenCall.ChatAnswer(body);
             var usage = body.TryGetProperty("usage", out var u)
                 ? new TokenUsage(u.GetProperty("prompt_tokens").GetInt64(), u.GetProperty("completion_tokens").GetInt64())
                 : null;

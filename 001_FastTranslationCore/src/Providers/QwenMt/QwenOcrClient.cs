@@ -52,7 +52,7 @@ public sealed class QwenOcrClient : IImageOcrProvider, IDisposable
                     },
                 },
             }, timeout.Token).ConfigureAwait(false);
-            var text = body.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString() ?? string.Empty;
+            var text = QwenCall.ChatAnswer(body);
             return new ImageOcrResult(text.Trim(), Environment.TickCount64 - started, url);
         }
         catch (Exception ex) when (QwenCall.TryMap(ex, cancellationToken, out var error))
