@@ -1,5 +1,3 @@
-// STAND-IN for the product's account server (stubs/Gateway, see Program.cs): sign-up, sign-in, tokens, devices,
-// usage, and billing that answers unpaid (orders stay pending, redeem codes are refused).
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;

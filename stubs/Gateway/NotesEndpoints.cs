@@ -1,5 +1,3 @@
-// STAND-IN for the product's notes server (stubs/Gateway, see Program.cs): notes kept per user in memory,
-// review due dates from Core's ReviewSchedule.
 using FastTranslation.Core.Lexicon;
 using FastTranslation.Core.Notes;
 
