@@ -119,7 +119,8 @@ public sealed class DocumentTranslationCoordinator
                 Failed = failed,
             });
         }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        // A cancelled call may also end in another exception (App turns a cancelled result into one).
+        catch (Exception) when (cancellationToken.IsCancellationRequested)
         {
             Log("run cancelled");
             _reportError("文档翻译已取消，没有生成译文文件。");

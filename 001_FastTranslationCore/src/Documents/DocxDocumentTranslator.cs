@@ -199,9 +199,13 @@ public sealed class DocxDocumentTranslator : IDocumentTranslator
         run.Element(W + "t") is not null
         && !run.Elements().Any(e => NonTextRunChildren.Contains(e.Name));
 
-    /// <summary>The text of a run is its w:t values with each w:br or w:cr read as a line break.</summary>
+    /// <summary>
+    /// The text of a run is its w:t values with each w:cr and each untyped or textWrapping w:br read
+    /// as a line break. Page and column breaks are no text and stay where they are.
+    /// </summary>
     private static bool IsTextChild(XElement element) =>
-        element.Name == W + "t" || element.Name == W + "br" || element.Name == W + "cr";
+        element.Name == W + "t" || element.Name == W + "cr"
+        || (element.Name == W + "br" && (string?)element.Attribute(W + "type") is null or "textWrapping");
 
     private static string ExtractText(XElement paragraph)
     {

@@ -155,15 +155,16 @@ public sealed class DocumentTranslationTests : IDisposable
         var coordinator = Coordinator((text, _, _, _) =>
         {
             _sent.Add(text);
+            // As App does: the provider's cancelled result becomes an InvalidOperationException.
             cts.Cancel();
-            return Task.FromResult(text);
+            throw new InvalidOperationException("已取消");
         });
 
         await coordinator.RunAsync(path, "en", null, cts.Token);
 
         Assert.Single(_sent);
         Assert.Empty(_results);
-        Assert.Single(_errors);
+        Assert.Equal("文档翻译已取消，没有生成译文文件。", Assert.Single(_errors));
         Assert.Equal([path], Directory.GetFiles(_folder));
     }
 
@@ -188,7 +189,7 @@ public sealed class DocumentTranslationTests : IDisposable
     [Fact]
     public async Task Docx_run_with_several_texts_keeps_all_of_them()
     {
-        var path = WriteDocx("breaks.docx", "<w:p><w:r><w:t>Alpha</w:t><w:br/><w:t>Beta</w:t></w:r><w:r><w:t> gamma</w:t></w:r></w:p>");
+        var path = WriteDocx("breaks.docx", "<w:p><w:r><w:t>Alpha</w:t><w:br/><w:t>Beta</w:t></w:r><w:r><w:br w:type=\"page\"/><w:t> gamma</w:t></w:r></w:p>");
         var coordinator = Coordinator((text, _, _, _) =>
         {
             _sent.Add(text);
@@ -198,6 +199,9 @@ public sealed class DocumentTranslationTests : IDisposable
         await coordinator.RunAsync(path, "en", null, CancellationToken.None);
 
         Assert.Equal(["Alpha\nBeta gamma"], _sent);
-        Assert.Equal(["ALPHA|BETA GAMMA"], ParagraphTexts(ReadDocument(Assert.Single(_results).OutputPath)));
+        var output = ReadDocument(Assert.Single(_results).OutputPath);
+        // The page break is no text: it stays in its run.
+        Assert.Equal(["ALPHA|BETA GAMMA|"], ParagraphTexts(output));
+        Assert.Equal("page", (string?)output.Descendants(W + "br").Last().Attribute(W + "type"));
     }
 }
