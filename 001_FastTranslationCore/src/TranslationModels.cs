@@ -52,7 +52,7 @@ public sealed record TranslationRequest(
     /// </summary>
     public const int MaxInputLength = 5000;
 
-    /// <summary>One document run's id, sent to the gateway as X-FT-Request-Id; null gives each call its own.</summary>
+    /// <summary>This call's id, sent to the gateway as X-FT-Request-Id (a document run gives each segment its own); null gets a new one.</summary>
     public Guid? GatewayOperationId { get; init; }
 }
 

@@ -1,8 +1,8 @@
 // STAND-IN for the product's translation gateway, not a translator: it speaks the protocol the QwenMt
-// clients speak and computes each answer from the request. Text comes back marked with its target
-// language, OCR reads the picture's PNG header (its size), and a translated picture is the input with
-// a PNG text chunk naming the target language. Every call needs a Bearer token and counts characters
-// against the account's allowance.
+// clients speak and computes each answer from the request. Each line of text comes back marked with
+// its target language, OCR reads the picture's PNG header (its size), and a translated picture is the
+// input with a PNG text chunk naming the target language. Every call needs a Bearer token and counts
+// characters against the account's allowance.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.IO.Hashing;
@@ -26,7 +26,8 @@ public static class TranslationEndpoints
             var body = await request.ReadFromJsonAsync<JsonElement>();
             var text = body.GetProperty("messages")[0].GetProperty("content").GetString() ?? string.Empty;
             var target = body.GetProperty("translation_options").GetProperty("target_lang").GetString();
-            var answer = $"[{target}] {text}";
+            // Every line is marked, as the speech captions of one batch come joined by "\n".
+            var answer = string.Join('\n', text.Split('\n').Select(line => $"[{target}] {line}"));
             Count(user, text.Length);
             return ChatCompletion(body.GetProperty("model").GetString(), answer, text.Length, answer.Length);
         });

@@ -2,8 +2,10 @@ using System.Buffers.Binary;
 using System.Net.WebSockets;
 using System.Text;
 using FastTranslation.App.Speech;
+using FastTranslation.Core;
 using FastTranslation.Core.Audio;
 using FastTranslation.Core.Speech;
+using FastTranslation.Providers.QwenMt;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
@@ -16,9 +18,11 @@ public sealed class SpeechTests(GatewayFixture gateway) : IClassFixture<GatewayF
     {
         var user = gateway.State.CreateUser("speech@example.test", "secret-1");
         var token = gateway.State.IssueAccessToken(user, TimeSpan.FromMinutes(5));
-        var options = new SpeechSessionOptions(16_000, DebounceMs: 20);
-        using var transcript = new SpeechTranscriptService(
-            (text, _) => Task.FromResult(string.Join("\n", text.Split('\n').Select(line => "译:" + line))), options);
+        var options = new SpeechSessionOptions(16_000, DebounceMs: 500);
+        // As App translates a batch: its caption lines joined by "\n" in one call to the gateway.
+        using var provider = new QwenMtProvider(() => token, new QwenMtOptions { BaseUrl = gateway.BaseUrl + "/v1" });
+        using var transcript = new SpeechTranscriptService(async (text, ct) =>
+            (await provider.TranslateAsync(new TranslationRequest(text, "auto", "Chinese", "qwen-mt-flash"), ct)).TranslatedText, options);
         await using var coordinator = new SpeechTranslationCoordinator(
             new GatewaySpeechTransport(() => Task.FromResult<string?>(token), new Uri(gateway.BaseUrl + "/v1"), "device-1"),
             transcript);
@@ -48,7 +52,7 @@ public sealed class SpeechTests(GatewayFixture gateway) : IClassFixture<GatewayF
 
         Assert.Null(failure);
         Assert.Equal(
-            ["译:heard 1.0 seconds of sound at -15 dBFS", "译:heard 0.5 seconds of sound at -15 dBFS"],
+            ["[Chinese] heard 1.0 seconds of sound at -15 dBFS", "[Chinese] heard 0.5 seconds of sound at -15 dBFS"],
             transcript.Snapshot().Select(line => line.Target));
         Assert.Equal(1.5, usage, 2);
         Assert.Equal(1.5, user.SpeechSeconds, 2);
