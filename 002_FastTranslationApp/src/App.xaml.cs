@@ -1696,6 +1696,7 @@ public partial class App : Application, IResultPresenter
             enabled =>
             {
                 _captureEnabled = enabled;
+                _tray?.SetCaptureChecked(enabled);
                 _tray?.SetTooltip(enabled ? "Fast Translation — 取词已开启" : "Fast Translation — 已暂停");
             },
             () => _captureEnabled,

@@ -55,6 +55,12 @@ public sealed class TrayIconService : IDisposable
         _icon.Visible = true;
     }
 
+    /// <summary>
+    /// Follows a switch made elsewhere (the main window). The toggle this raises finds the state
+    /// already in force.
+    /// </summary>
+    public void SetCaptureChecked(bool enabled) => _captureItem.Checked = enabled;
+
     /// <summary>NotifyIcon refuses texts of 128 characters or more; longer ones are cut.</summary>
     public void SetTooltip(string tooltip) =>
         _icon.Text = tooltip.Length > 127 ? tooltip[..127] : tooltip;

@@ -5,6 +5,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
+using System.Windows.Threading;
 using FastTranslation.Core;
 
 namespace FastTranslation.Platform.Windows;
@@ -19,10 +20,15 @@ public static class ScreenRegionPicker
     /// <summary>Regions narrower or lower than this, in physical pixels, count as a plain click.</summary>
     private const int MinimumSide = 4;
 
-    public static Task<CapturedImage?> PickAsync(CancellationToken cancellationToken)
+    public static async Task<CapturedImage?> PickAsync(CancellationToken cancellationToken)
     {
         if (cancellationToken.IsCancellationRequested)
-            return Task.FromResult<CapturedImage?>(null);
+            return null;
+
+        // Windows the caller has just hidden (toolbar, card) leave the screen only when the desktop
+        // is composed again: one render pass, then the next DWM frame, before the grab.
+        await Dispatcher.Yield(DispatcherPriority.Render);
+        NativeMethods.DwmFlush();
 
         var left = NativeMethods.GetSystemMetrics(NativeMethods.SmXvirtualscreen);
         var top = NativeMethods.GetSystemMetrics(NativeMethods.SmYvirtualscreen);
@@ -116,7 +122,7 @@ public static class ScreenRegionPicker
         NativeMethods.SetWindowPos(hwnd, NativeMethods.HWND_TOPMOST, left, top, width, height, 0);
         window.Show();
         window.Activate();
-        return result.Task;
+        return await result.Task;
     }
 
     /// <summary>Copies a screen rectangle (physical pixels) through GDI into a frozen bitmap.</summary>
