@@ -129,8 +129,6 @@ public sealed class TranslationService
                 prior?.Cancel();
             }
             catch { }
-            // A repeated insert of an existing key appends a second order node. Eviction of the
-            // older node then removes the live entry early.
             _cache[cacheKey] = lexical;
             EvictIfNeeded(cacheKey);
             return Task.FromResult(lexical);
@@ -195,9 +193,9 @@ public sealed class TranslationService
     {
         lock (_cacheEvictionLock)
         {
-            // LinkedList.Remove is linear in the cache size, at most about 500 nodes.
-            _cacheOrder.Remove(key);
-            _cacheOrder.AddLast(key);
+            // LinkedList.Remove is linear in the cache size, at most about 500 nodes. A key that
+            // another request evicted meanwhile is not put back.
+            if (_cacheOrder.Remove(key)) _cacheOrder.AddLast(key);
         }
     }
 
@@ -205,6 +203,8 @@ public sealed class TranslationService
     {
         lock (_cacheEvictionLock)
         {
+            // A key stored again keeps one order node, so its older node cannot evict it early.
+            _cacheOrder.Remove(newestKey);
             _cacheOrder.AddLast(newestKey);
             while (_cacheOrder.Count > CacheCapacity)
             {

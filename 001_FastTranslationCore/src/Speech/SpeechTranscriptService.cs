@@ -132,6 +132,8 @@ public sealed class SpeechTranscriptService : IDisposable
       string text;
       lock (_gate)
       {
+        // Sentences evicted while waiting leave the batch, so the reply lines still match it.
+        batch.RemoveAll(id => !_lines.ContainsKey(id));
         var sources = new List<string>(batch.Count);
         foreach (var id in batch)
           if (_lines.TryGetValue(id, out var line)) sources.Add(line.Source);
@@ -159,7 +161,7 @@ public sealed class SpeechTranscriptService : IDisposable
   /// Split the joined translation back per sentence: one translated line per sentence in the
   /// batch, in order, split on line breaks. When the line count disagrees with the sentence count
   /// (a model that merged or dropped sentences), the whole translation lands on the first sentence
-  /// rather than smearing across rows.
+  /// still in the transcript rather than smearing across rows.
   /// </summary>
   private void Backfill(List<int> batch, string translated)
   {
@@ -175,7 +177,7 @@ public sealed class SpeechTranscriptService : IDisposable
         // Sentences evicted during translation are skipped, though they still count toward
         // alignment.
         if (!_lines.TryGetValue(batch[i], out var line)) continue;
-        var target = aligned ? parts[i].Trim() : (i == 0 ? translated.Trim() : "");
+        var target = aligned ? parts[i].Trim() : (changed.Count == 0 ? translated.Trim() : "");
         line = line with { Target = target };
         _lines[batch[i]] = line;
         changed.Add(line);
