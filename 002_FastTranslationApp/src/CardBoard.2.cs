@@ -99,9 +99,9 @@ public sealed class CardBoard : Panel
                 child.Arrange(new Rect(0, 0, 0, 0));
                 continue;
             }
-            // A card of zero height leaves its column total at zero, so the next card in that
-            // column gets no gap here though measure counted one.
-            if (heights[column] > 0) heights[column] += Gap;
+            // A gap precedes every card except the first visible one in its column, as measure
+            // counts it, even after a card of zero height.
+            heights[column] += StackedGap(columnOf, index);
             child.Arrange(new Rect(column * (columnWidth + Gap), heights[column], columnWidth,
                 child.DesiredSize.Height));
             heights[column] += child.DesiredSize.Height;

@@ -123,12 +123,9 @@ public sealed class CardBoard : Panel
                 continue;
             }
 
-            // A gap goes before a card only once its column already has height, so the first card
-            // sits at the top.
-            if (tops[column] > 0)
-            {
-                tops[column] += Gap;
-            }
+            // A gap goes before every card but the first visible one in its column, as measure
+            // counts it, so the first card sits at the top even when it has no height.
+            tops[column] += this.StackedGap(resolved, index);
 
             child.Arrange(new Rect(
                 column * (columnWidth + Gap),

@@ -193,10 +193,11 @@ public partial class DocumentPage : UserControl
     private void Select(string path)
     {
         // Changing _path mid-run would let the finished result and the Start button refer to a
-        // different file than the one translated.
+        // different file than the one translated. Only the message is shown: the run goes on.
         if (_running)
         {
-            ReportError("正在翻译，请先取消或等它跑完");
+            ErrorCard.Visibility = Visibility.Visible;
+            ErrorText.Text = "正在翻译，请先取消或等它跑完";
             return;
         }
 
@@ -297,10 +298,10 @@ public partial class DocumentPage : UserControl
 
         var text = string.Format(CultureInfo.InvariantCulture, "本月剩余 {0:N0} 字符", remaining);
         var preview = _preview;
-        if (preview is not null && preview.Chars > 0)
+        if (preview is not null && preview.Chars > 0 && remaining > 0)
         {
             // Share of the remaining allowance; with 20,000 left and a 5,000-character document
-            // this is 25%. A remaining value of 0 divides to infinity.
+            // this is 25%. With nothing left no share is shown.
             var percent = Math.Round(preview.Chars * 100d / remaining, 0);
             text += string.Format(CultureInfo.InvariantCulture, "，这份约 {0:N0} 字符（占 {1:N0}%）", preview.Chars, percent);
         }

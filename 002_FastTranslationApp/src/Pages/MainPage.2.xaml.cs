@@ -22,6 +22,8 @@ public partial class MainPage : UserControl
     private string? _lastSource;
     private string? _lastTarget;
     private FastTranslation.Core.Lexicon.DictionaryEntry? _lastDictionary;
+    /// <summary>The languages and model that the result held in _lastTarget was translated with.</summary>
+    private (string SourceLanguage, string TargetLanguage, string Model) _lastSettings;
     private bool _saving;
 
     public event Action? SettingsRequested;
@@ -129,7 +131,10 @@ public partial class MainPage : UserControl
 
         try
         {
-            var result = await _translation.TranslateAsync(source, _settings(), cts.Token);
+            var settings = _settings();
+            // Read before the await, so a save records what this translation used.
+            var used = (settings.SourceLanguage, settings.TargetLanguage, settings.Model);
+            var result = await _translation.TranslateAsync(source, settings, cts.Token);
             // A newer click has cancelled this token, so this result is stale and must not
             // overwrite the text or the saved _last* fields.
             if (cts.Token.IsCancellationRequested) return;
@@ -144,6 +149,7 @@ public partial class MainPage : UserControl
                 _lastSource = source;
                 _lastTarget = result.TranslatedText;
                 _lastDictionary = result.Dictionary;
+                _lastSettings = used;
             }
             else
             {
@@ -153,6 +159,8 @@ public partial class MainPage : UserControl
         }
         catch (Exception)
         {
+            // A request that a newer click cancelled is stale here too.
+            if (cts.Token.IsCancellationRequested) return;
             ResultBlock.Text = "翻译失败，请稍后再试";
             ResultBlock.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
         }
@@ -188,7 +196,7 @@ public partial class MainPage : UserControl
 
         try
         {
-            var settings = _settings();
+            var settings = _lastSettings;
             // A blank language code is sent as "auto", matching the combo's default entry.
             var sourceCode = string.IsNullOrWhiteSpace(settings.SourceLanguage) ? "auto" : settings.SourceLanguage;
             var targetCode = string.IsNullOrWhiteSpace(settings.TargetLanguage) ? "auto" : settings.TargetLanguage;

@@ -20,6 +20,8 @@ public partial class MainPage : UserControl
     private string? _lastSource;
     private string? _lastTarget;
     private Core.Lexicon.DictionaryEntry? _lastDictionary;
+    /// <summary>The languages and model that the result held in _lastTarget was translated with.</summary>
+    private (string SourceLanguage, string TargetLanguage, string Model) _lastSettings;
     /// <summary>
     /// Increases once per translation. Save_Click captures it to tell whether the result it is
     /// saving is still the one shown.
@@ -132,7 +134,10 @@ public partial class MainPage : UserControl
         try { previous?.Cancel(); } catch { }
         try
         {
-            var result = await _translation.TranslateAsync(text, _settings(), cts.Token);
+            var settings = _settings();
+            // Read before the await, so a save records what this translation used.
+            var used = (settings.SourceLanguage, settings.TargetLanguage, settings.Model);
+            var result = await _translation.TranslateAsync(text, settings, cts.Token);
             // A newer translation cancelled this token and now owns ResultBlock and the buttons,
             // so leave them alone. The finally block still disposes this source.
             if (cts.Token.IsCancellationRequested)
@@ -149,6 +154,7 @@ public partial class MainPage : UserControl
                 _lastSource = text;
                 _lastTarget = result.TranslatedText;
                 _lastDictionary = result.Dictionary;
+                _lastSettings = used;
             }
             else
             {
@@ -158,6 +164,12 @@ public partial class MainPage : UserControl
         }
         catch (Exception)
         {
+            // A request that a newer translation cancelled leaves ResultBlock to that one, as above.
+            if (cts.Token.IsCancellationRequested)
+            {
+                return;
+            }
+
             ResultBlock.Text = "翻译失败，请稍后再试";
             ResultBlock.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
         }
@@ -173,8 +185,9 @@ public partial class MainPage : UserControl
     private void CopyResult_Click(object sender, RoutedEventArgs e)
     {
         // Clipboard calls throw when another process holds the clipboard. The copy is then skipped
-        // without a message.
-        try { Clipboard.SetText(ResultBlock.Text); } catch { }
+        // without a message. The translation is copied even when a save error has replaced the
+        // shown text.
+        try { Clipboard.SetText(_lastTarget ?? ResultBlock.Text); } catch { }
     }
 
     private async void Save_Click(object sender, RoutedEventArgs e)
@@ -197,7 +210,7 @@ public partial class MainPage : UserControl
         SaveButton.Content = "保存中…";
         try
         {
-            var settings = _settings();
+            var settings = _lastSettings;
             // Blank source or target languages in settings are sent as "auto".
             var saveResult = await _account.SaveNoteAsync(
                 kind: null,

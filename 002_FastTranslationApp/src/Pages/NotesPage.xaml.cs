@@ -43,6 +43,8 @@ public partial class NotesPage : UserControl
     private string _search = string.Empty;
     private CancellationTokenSource? _loadCts;
     private int _total;
+    /// <summary>The account's SessionGeneration that the list was last loaded for.</summary>
+    private long _generation;
 
     /// <summary>Switch to the 复习模式 page.</summary>
     public event Action? ReviewRequested;
@@ -110,12 +112,12 @@ public partial class NotesPage : UserControl
 
     private void OnAccountChanged()
     {
-        // Unsigned → the sync is over, nothing to fetch and nothing to fail on.
+        // A sign-in, sign-out or switch of account reloads the list; a signed-out load empties it.
         Dispatcher.BeginInvoke(() =>
         {
-            if (!_account.IsSignedIn)
+            if (_account.SessionGeneration != _generation)
             {
-                Render();
+                _ = LoadAsync();
             }
         });
     }
@@ -134,6 +136,7 @@ public partial class NotesPage : UserControl
         _loadCts?.Dispose();
         var cts = new CancellationTokenSource();
         _loadCts = cts;
+        _generation = _account.SessionGeneration;
 
         if (!_account.IsSignedIn)
         {
@@ -388,11 +391,12 @@ public partial class NotesPage : UserControl
             // The note text is trimmed before saving, so text made only of whitespace is saved as
             // an empty string.
             var result = await _account.UpdateNoteAsync(note.Id, annotation: NoteBox.Text.Trim());
-            DetailStatus.Text = result.Succeeded ? "备注已保存。" : result.Error.Display;
+            // The row is replaced first: its reselection clears the status, which is set after.
             if (result.Succeeded)
             {
                 ReplaceRow(result.Value!);
             }
+            DetailStatus.Text = result.Succeeded ? "备注已保存。" : result.Error.Display;
         }
         catch (Exception)
         {

@@ -155,9 +155,10 @@ public partial class PlanPage : System.Windows.Controls.UserControl
             IsFilled = false,
         };
         // The large-arc flag must turn on past half a turn, or WPF takes the short way to the end
-        // point. Example: 0.75 sweeps from -90° to 180°, which is 270°, so isLargeArc is true.
+        // point. Example: 0.75 sweeps from -90° to 180°, which is 270°, so isLargeArc is true. A
+        // full ring ends just short of its start, since an arc back to its own start draws nothing.
         figure.Segments.Add(new ArcSegment(
-            RingPoint(-90 + 360 * fraction),
+            RingPoint(-90 + 360 * Math.Min(fraction, 0.9999)),
             new Size(RingRadius, RingRadius),
             0,
             fraction > 0.5,
@@ -229,6 +230,8 @@ public partial class PlanPage : System.Windows.Controls.UserControl
         // "N0" follows the current culture, so the group separators depend on the user's settings.
         MonthlyLeftText.Text = "还剩 " + usage.RemainingMonthlyChars.ToString("N0") + " 字符";
         MonthlyBar.Value = usage.MonthlyFraction;
+        // ShowReading left the bar at 0, so a reading of 0 raises no ValueChanged; the ring is drawn here.
+        UpdateRing(usage.MonthlyFraction);
 
         DailyRow.Visibility = usage.HasDaily ? Visibility.Visible : Visibility.Collapsed;
         if (usage.HasDaily)

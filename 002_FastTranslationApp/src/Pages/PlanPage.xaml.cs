@@ -160,9 +160,10 @@ public partial class PlanPage : UserControl
             IsFilled = false,
         };
         // Past half the circle the large arc is needed. For example, 0.75 ends at RingPoint(180) =
-        // (12, 59).
+        // (12, 59). A full ring ends just short of its start, since an arc back to its own start
+        // point draws nothing.
         figure.Segments.Add(new ArcSegment(
-            RingPoint(-90 + 360 * fraction),
+            RingPoint(-90 + 360 * System.Math.Min(fraction, 0.9999)),
             new System.Windows.Size(RingRadius, RingRadius),
             0, fraction > 0.5, SweepDirection.Clockwise, isStroked: true));
         RingProgress.Data = new PathGeometry(new[] { figure });
@@ -200,6 +201,8 @@ public partial class PlanPage : UserControl
         MonthlyText.Text = data?.MonthlyLine ?? "";
         MonthlyLeftText.Text = data is null ? "" : $"还剩 {data.RemainingMonthlyChars:N0} 字符";
         MonthlyBar.Value = data?.MonthlyFraction ?? 0;
+        // An unchanged value raises no ValueChanged, so a first reading of 0 still draws the ring.
+        UpdateRing(MonthlyBar.Value);
 
         DailyRow.Visibility = data?.HasDaily == true ? Visibility.Visible : Visibility.Collapsed;
         DailyText.Text = data?.HasDaily == true ? data.DailyLine : "";

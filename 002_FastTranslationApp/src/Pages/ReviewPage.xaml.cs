@@ -369,7 +369,8 @@ public partial class ReviewPage : UserControl
 
     private void Skip()
     {
-        if (_session is null || _session.Current is null)
+        // As with the keys, the card does not move under a grade that is still awaited.
+        if (_session is null || _session.Current is null || _grading)
             return;
         if (!_session.Advance())
         {

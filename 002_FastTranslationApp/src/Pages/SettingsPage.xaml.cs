@@ -262,10 +262,6 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
     private void Save_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         HideSaveHint();
-        _settings.TargetLanguage = (TargetCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "auto";
-        _settings.Model = (ModelCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "qwen-mt-flash";
-        _settings.Theme = SelectedThemeSetting;
-        _settings.Accent = ThemePalette.AccentSetting(_accent);
 
         var newHotkey = HotkeyBox.Text.Trim();
         // Registration is attempted only when the text changed, compared case-insensitively. On
@@ -285,6 +281,10 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
         }
         HotkeyError.Visibility = Visibility.Collapsed;
 
+        _settings.TargetLanguage = (TargetCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "auto";
+        _settings.Model = (ModelCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "qwen-mt-flash";
+        _settings.Theme = SelectedThemeSetting;
+        _settings.Accent = ThemePalette.AccentSetting(_accent);
         _settings.ClipboardFallbackEnabled = ClipboardFallbackCheck.IsChecked == true;
         _settings.WriteBackEnabled = WriteBackCheck.IsChecked == true;
         _settings.SoftwareRendering = SoftwareRenderingCheck.IsChecked == true;

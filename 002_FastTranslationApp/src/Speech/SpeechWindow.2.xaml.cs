@@ -209,7 +209,7 @@ public sealed partial class SpeechWindow : Window
             ? _countedElapsed + (DateTimeOffset.Now - _startedAt)
             : _countedElapsed;
         // The timer text shows only while running or paused, and is blank after the session ends.
-        ElapsedText.Text = _running || _paused ? elapsed.ToString(@"mm\:ss") : "";
+        ElapsedText.Text = _running || _paused ? elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss") : "";
     }
 
     private void PlaceAtBottom()

@@ -241,7 +241,7 @@ public sealed partial class SpeechWindow : Window
             ? _countedElapsed + (DateTimeOffset.Now - _startedAt)
             : _countedElapsed;
         // Time is blank after the session ends and shown only while running or paused.
-        ElapsedText.Text = _running || _paused ? elapsed.ToString(@"mm\:ss") : "";
+        ElapsedText.Text = _running || _paused ? elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss") : "";
     }
 
     /// <summary>底部水平居中：按鼠标所在显示器的工作区定位，逻辑尺寸换算成物理像素。</summary>
