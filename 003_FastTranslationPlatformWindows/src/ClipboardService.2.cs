@@ -49,7 +49,20 @@ public static class ClipboardService
         // falls to the general catch and yields null.
         for (var i = 0; i < 3; i++)
         {
-            try { return System.Windows.Clipboard.GetDataObject(); }
+            try
+            {
+                // GetDataObject is a live view that the next copy replaces, so every format is read
+                // out now. A format that cannot be read is left out.
+                var live = System.Windows.Clipboard.GetDataObject();
+                if (live == null) return null;
+                var copy = new System.Windows.DataObject();
+                foreach (var format in live.GetFormats(false))
+                {
+                    try { if (live.GetData(format, false) is { } value) copy.SetData(format, value, false); }
+                    catch (COMException) { }
+                }
+                return copy;
+            }
             catch (COMException) when (i < 2) { System.Threading.Thread.Sleep(40); continue; }
             catch { /* emptied or unavailable — leave it as-is */ return null; }
         }

@@ -82,8 +82,8 @@ public static class ClipboardService
     }
 
     /// <summary>
-    /// Complete clipboard data object, retried briefly while the clipboard is locked.
-    /// Returns null when it cannot be read.
+    /// Complete clipboard data, copied out of the clipboard, retried briefly while the clipboard is
+    /// locked. Returns null when it cannot be read.
     /// </summary>
     public static IDataObject? SnapshotClipboard()
     {
@@ -93,7 +93,17 @@ public static class ClipboardService
         {
             try
             {
-                return Clipboard.GetDataObject();
+                // GetDataObject is a live view that the next copy replaces, so every format is read
+                // out now. A format that cannot be read is left out.
+                var live = Clipboard.GetDataObject();
+                if (live is null) return null;
+                var copy = new DataObject();
+                foreach (var format in live.GetFormats(false))
+                {
+                    try { if (live.GetData(format, false) is { } value) copy.SetData(format, value, false); }
+                    catch (COMException) { }
+                }
+                return copy;
             }
             catch (COMException) when (attempt < 2)
             {

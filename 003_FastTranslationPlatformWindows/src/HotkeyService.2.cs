@@ -80,8 +80,12 @@ public sealed class HotkeyService : IDisposable
                 case "win": modifiers |= NativeMethods.MOD_WIN; continue;
             }
             // A later key part replaces an earlier one, so "Ctrl+A+B" registers Ctrl+B. Single
-            // letters map to their uppercase code, e.g. 'q' becomes 0x51.
-            vk = key.Length == 1 ? char.ToUpperInvariant(key[0]) : key switch
+            // letters map to their uppercase code, e.g. 'q' becomes 0x51; other characters, such as
+            // ',', to the key that types them in the keyboard layout.
+            vk = key.Length == 1
+                ? char.IsAsciiLetterOrDigit(key[0]) ? char.ToUpperInvariant(key[0])
+                    : NativeMethods.VkKeyScanW(key[0]) is var scan and not -1 ? (uint)(scan & 0xFF) : 0
+                : key switch
             {
                 "space" => NativeMethods.VK_SPACE,
                 "tab" => NativeMethods.VK_TAB,

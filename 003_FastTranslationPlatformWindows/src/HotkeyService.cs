@@ -115,9 +115,12 @@ public sealed class HotkeyService : IDisposable
                 case "shift": modifiers |= MOD_SHIFT; break;
                 case "win": modifiers |= MOD_WIN; break;
                 default:
-                    // A letter's virtual-key code is its uppercase character code, so 't' gives
-                    // 0x54. Any other single character is passed through as its character code.
-                    vk = part.Length == 1 ? char.ToUpperInvariant(part[0])
+                    // A letter's or digit's virtual-key code is its uppercase character code, so 't'
+                    // gives 0x54. Any other single character, such as ',', is the key that types it in
+                    // the keyboard layout (the low byte of VkKeyScanW); one that no key types gives 0.
+                    vk = part.Length == 1
+                        ? char.IsAsciiLetterOrDigit(part[0]) ? char.ToUpperInvariant(part[0])
+                            : NativeMethods.VkKeyScanW(part[0]) is var scan and not -1 ? (uint)(scan & 0xFF) : 0
                         : part switch
                         {
                             "space" => VK_SPACE,

@@ -636,6 +636,7 @@ public sealed partial class ImageResultWindow : IDisposable
         }
         catch (Exception)
         {
+            ShowSaveError("图片没能保存，请换个位置再试。");
         }
     }
 

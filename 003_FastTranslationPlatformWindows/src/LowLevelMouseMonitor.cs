@@ -76,6 +76,8 @@ public sealed class LowLevelMouseMonitor : IDisposable
             }
 
             var ready = new ManualResetEventSlim(false);
+            // The last error is per thread, so the hook thread reads it for Start to report.
+            var error = 0;
             _hookThread = new Thread(() =>
             {
                 // Kept in a field so the delegate passed to native code is not collected while the
@@ -86,6 +88,7 @@ public sealed class LowLevelMouseMonitor : IDisposable
                     _proc,
                     NativeMethods.GetModuleHandle(null),
                     0);
+                if (_hook == IntPtr.Zero) error = Marshal.GetLastWin32Error();
                 ready.Set();
                 if (_hook == IntPtr.Zero)
                 {
@@ -108,9 +111,9 @@ public sealed class LowLevelMouseMonitor : IDisposable
             ready.Wait(TimeSpan.FromSeconds(5));
             if (_hook == IntPtr.Zero)
             {
-                // SetWindowsHookEx ran on the hook thread; report the failure here.
+                // SetWindowsHookEx ran on the hook thread; report its error here.
                 throw new InvalidOperationException(
-                    $"SetWindowsHookEx failed: {Marshal.GetLastWin32Error()}");
+                    $"SetWindowsHookEx failed: {error}");
             }
         }
     }
