@@ -1,6 +1,6 @@
 namespace FastTranslation.Core;
 
-/// <summary>语言自动选择策略（FR-012~FR-014）。</summary>
+/// <summary>语言自动选择策略。</summary>
 public static class LanguagePolicy
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace FastTranslation.Core;
 
-/// <summary>结构化翻译错误分类（契约 contracts/translation-api.md）。</summary>
+/// <summary>结构化翻译错误分类。</summary>
 public enum TranslationErrorCode
 {
     Cancelled,

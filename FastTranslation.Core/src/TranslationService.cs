@@ -4,7 +4,7 @@ using FastTranslation.Core.Lexicon;
 namespace FastTranslation.Core;
 
 /// <summary>
-/// 翻译编排：取消中间请求（FR-009/SC-005）、LRU 缓存（FR-011）。
+/// 翻译编排：取消中间请求、LRU 缓存。
 /// </summary>
 public sealed class TranslationService
 {
