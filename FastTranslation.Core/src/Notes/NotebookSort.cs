@@ -1,1 +1,0 @@
-namespace FastTranslation.Core.Notes;
