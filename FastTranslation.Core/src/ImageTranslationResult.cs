@@ -7,14 +7,14 @@ public sealed record ImageTranslationResult
     /// Error and Notice are not constructor parameters, so a failed or noticed result must set them
     /// with an object initializer.
     /// </summary>
-    public ImageTranslationResult(byte[] JpegBytes, string SourceLanguage, string TargetLanguage, string Model, long ElapsedMs, string RemoteUrl)
+    public ImageTranslationResult(byte[] jpegBytes, string sourceLanguage, string targetLanguage, string model, long elapsedMs, string remoteUrl)
     {
-        this.JpegBytes = JpegBytes;
-        this.SourceLanguage = SourceLanguage;
-        this.TargetLanguage = TargetLanguage;
-        this.Model = Model;
-        this.ElapsedMs = ElapsedMs;
-        this.RemoteUrl = RemoteUrl;
+        JpegBytes = jpegBytes;
+        SourceLanguage = sourceLanguage;
+        TargetLanguage = targetLanguage;
+        Model = model;
+        ElapsedMs = elapsedMs;
+        RemoteUrl = remoteUrl;
     }
 
     public byte[] JpegBytes { get; init; }

@@ -118,8 +118,8 @@ public sealed class UpdateChecker
                 continue;
             }
 
-            var outcome = won.Value.Manifest;
-            if (outcome is null)
+            var manifest = won.Value.Manifest;
+            if (manifest is null)
             {
                 // A source that answered with no usable manifest is recorded by URL and the race
                 // goes on with the rest.
@@ -129,18 +129,18 @@ public sealed class UpdateChecker
 
             // The first manifest newer than the current version wins at once, whichever source it
             // came from.
-            if (outcome.Version.IsNewerThan(_currentVersion))
+            if (manifest.Version.IsNewerThan(_currentVersion))
             {
                 // 答案定了,另一条路白跑就停掉
                 race.Cancel();
-                return new UpdateCheckResult(UpdateCheckStatus.UpdateAvailable, outcome, $"{_currentVersion} -> {outcome.Version}", won.Value.Url);
+                return new UpdateCheckResult(UpdateCheckStatus.UpdateAvailable, manifest, $"{_currentVersion} -> {manifest.Version}", won.Value.Url);
             }
 
             // Among up-to-date answers the highest version is kept, so a slower source reporting a
             // higher but not newer version still replaces the first.
-            if (newest is null || outcome.Version.IsNewerThan(newest.Version))
+            if (newest is null || manifest.Version.IsNewerThan(newest.Version))
             {
-                newest = outcome;
+                newest = manifest;
                 newestUrl = won.Value.Url;
             }
 

@@ -9,7 +9,7 @@ using System.Text.Json.Serialization;
 namespace FastTranslation.Core;
 
 /// <summary>
-/// update.json 的不可变内存形态。解析走“严格 v2 包络”:只认精确 schema、只接受已知字段、拒绝
+/// version.json 的不可变内存形态。解析走“严格 v2 包络”:只认精确 schema、只接受已知字段、拒绝
 /// 未知字段与缺失的必填字段,避免把语义不同的清单当作有效更新。</summary>
 public sealed record UpdateManifest(ReleaseVersion Version, string DownloadUrl, string Sha256, long SizeBytes, string Notes)
 {
@@ -116,8 +116,8 @@ public sealed record UpdateManifest(ReleaseVersion Version, string DownloadUrl, 
             if (payload.EnumerateObject().Any(property => property.Name is not ("version" or "url" or "sha256" or "size" or "notes")))
             { error = "manifest payload contains an unknown field"; return false; }
 
-            if (!TryReadString(payload, "version", out var ver, out error)) return false;
-            if (!ReleaseVersion.TryParse(ver, out var version)) { error = "version '" + ver + "' is not major.minor[.patch[.revision]]"; return false; }
+            if (!TryReadString(payload, "version", out var versionText, out error)) return false;
+            if (!ReleaseVersion.TryParse(versionText, out var version)) { error = "version '" + versionText + "' is not major.minor[.patch[.revision]]"; return false; }
 
             if (!TryReadString(payload, "url", out var url, out error)) return false;
             if (!IsHttpsExecutable(url)) { error = "url '" + url + "' must be an absolute HTTPS URL that points at a .exe"; return false; }

@@ -64,8 +64,8 @@ public sealed class DocxDocumentTranslator : IDocumentTranslator
             // After a successful move the temporary file is already gone and this is a no-op.
             // Cleanup errors are swallowed so they cannot hide the original exception.
             try { File.Delete(temporaryPath); }
-            catch (IOException e) { _ = e; }
-            catch (UnauthorizedAccessException e) { _ = e; }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
         }
     }
 
@@ -254,12 +254,12 @@ public sealed class DocxDocumentTranslator : IDocumentTranslator
     {
         // The part is buffered through the bounded copy so oversized data is rejected before
         // parsing.
-        using var mutable = new MemoryStream();
-        CopyPart(entry, mutable, cancellationToken);
-        mutable.Position = 0;
+        using var buffer = new MemoryStream();
+        CopyPart(entry, buffer, cancellationToken);
+        buffer.Position = 0;
         // DTDs are refused, and the character cap repeats the per-part limit at parse time.
         var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, MaxCharactersInDocument = MaxXmlBytes };
-        using var reader = XmlReader.Create(mutable, settings);
+        using var reader = XmlReader.Create(buffer, settings);
         return XDocument.Load(reader, LoadOptions.PreserveWhitespace);
     }
 

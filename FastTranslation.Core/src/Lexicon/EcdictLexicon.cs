@@ -91,23 +91,23 @@ public sealed class EcdictLexicon : ILexicon
     public bool TryLookup(string word, out DictionaryEntry? entry)
     {
         entry = null;
-        if (!_index.TryGetValue(word, out var r)) return false;
+        if (!_index.TryGetValue(word, out var entryRef)) return false;
         try
         {
             // The file is reopened on every lookup, so no handle is held between calls.
             using var fs = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.Read);
-            var buffer = new byte[r.Length];
-            fs.Position = r.Offset;
+            var buffer = new byte[entryRef.Length];
+            fs.Position = entryRef.Offset;
             fs.ReadExactly(buffer);
             var parts = Encoding.UTF8.GetString(buffer).Split('\t');
             if (parts.Length < 5) return false;
             var senses = EcdictText.ParseSenses(parts[2]);
             if (senses.Count == 0) return false;
             // An empty headword field falls back to the word that was looked up.
-            var word0 = parts[0].Length == 0 ? word : parts[0];
-            entry = new DictionaryEntry(word0,
+            var headword = parts[0].Length == 0 ? word : parts[0];
+            entry = new DictionaryEntry(headword,
                 EcdictText.FormatPhonetic(parts[1]), senses,
-                EcdictText.ParseForms(word0, parts[3]), EcdictText.ParseTags(parts[4]));
+                EcdictText.ParseForms(headword, parts[3]), EcdictText.ParseTags(parts[4]));
             return true;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

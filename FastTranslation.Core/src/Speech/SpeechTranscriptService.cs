@@ -62,7 +62,7 @@ public sealed class SpeechTranscriptService : IDisposable
   public void SubmitSentence(int sentenceId, string text, bool final)
   {
     SpeechTranscriptLine line;
-    var firePending = false;
+    var armTimer = false;
     lock (_gate)
     {
       if (_lines.TryGetValue(sentenceId, out var existing))
@@ -77,12 +77,12 @@ public sealed class SpeechTranscriptService : IDisposable
       {
         // Only the first pending final arms the timer, so the window runs from the first final,
         // not the last.
-        firePending = _pending.Count == 0;
+        armTimer = _pending.Count == 0;
         _pending.Add(sentenceId);
       }
     }
     // Timer and event run outside the lock so handlers cannot deadlock against the gate.
-    if (firePending) _timer?.Change(TimeSpan.FromMilliseconds(_options.DebounceMs), Timeout.InfiniteTimeSpan);
+    if (armTimer) _timer?.Change(TimeSpan.FromMilliseconds(_options.DebounceMs), Timeout.InfiniteTimeSpan);
     LineUpdated?.Invoke(line);
   }
 
