@@ -54,7 +54,7 @@ public sealed class TranslationService
         }
 
         result = new TranslationResult(normalized, entry.Summary,
-            LanguageCatalog.ToApiName(source), LanguageCatalog.ToApiName(target), "ECDICT",
+            LanguageCatalog.ToApiName(source), LanguageCatalog.ToApiName(target), DictionaryEntry.SourceName,
             Environment.TickCount64 - started, FromCache: false)
         {
             Dictionary = entry,
@@ -145,8 +145,7 @@ public sealed class TranslationService
         // Either a newer request (via cts) or the host (via external) can cancel. The linked
         // source is disposed in RunAsync.
         var linked = CancellationTokenSource.CreateLinkedTokenSource(cts.Token, external);
-        var ct = linked.Token;
-        return RunAsync(request, cacheKey, ct, linked, cts);
+        return RunAsync(request, cacheKey, linked.Token, linked, cts);
     }
 
     private async Task<TranslationResult> RunAsync(

@@ -1,6 +1,6 @@
 namespace FastTranslation.Core;
 
-/// <summary>How the single file actually got onto disk.</summary>
+/// <summary>How the translation got back into the source field.</summary>
 public enum WriteBackOutcome
 {
     NotApplicable,
@@ -8,7 +8,7 @@ public enum WriteBackOutcome
     Inserted,
     CopiedInstead,
     /// <summary>
-    /// The two Aborted values mean the write-back stopped before the file on disk was touched.
+    /// The two Aborted values mean the write-back stopped before the source field was touched.
     /// </summary>
     AbortedValidation,
     AbortedForeground,
