@@ -1486,7 +1486,7 @@ public partial class App : Application, IResultPresenter
     /// </summary>
     private static HttpClient CreateApiHttpClient(TimeSpan timeout, string baseUrl)
     {
-        var client = new HttpClient(new SocketsHttpHandler
+        return new HttpClient(new SocketsHttpHandler
         {
             ConnectTimeout = TimeSpan.FromSeconds(5),
             UseProxy = !IsLocalAddress(baseUrl),
@@ -1494,8 +1494,6 @@ public partial class App : Application, IResultPresenter
         {
             Timeout = timeout,
         };
-
-        return client;
     }
 
     /// <summary>
@@ -1851,7 +1849,7 @@ public partial class App : Application, IResultPresenter
             try
             {
                 // One check per minute. Cancellation at exit ends the loop.
-                await Task.Delay(TimeSpan.FromSeconds(60), _gatewayProbeCts.Token).ConfigureAwait(false);
+                await Task.Delay(TimeSpan.FromMilliseconds(GatewayHealth.DownProbeIntervalMs), _gatewayProbeCts.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -2023,9 +2021,9 @@ public partial class App : Application, IResultPresenter
 
     private void PresentUpdate(UpdateManifest manifest, ReleaseVersion currentVersion)
     {
-        var adopted = UpdateCoordinator.IsInstalledCopy()
+        var selfInstallable = UpdateCoordinator.IsInstalledCopy()
             && UpdateCoordinator.IsPublisherManifest(manifest);
-        var window = new UpdateWindow(manifest, currentVersion, adopted);
+        var window = new UpdateWindow(manifest, currentVersion, selfInstallable);
         var owner = DialogOwner();
         if (owner is not null)
             window.Owner = owner;
@@ -2229,7 +2227,7 @@ public partial class App : Application, IResultPresenter
             fingerprint,
             _gatewayHttp);
         var options = new SpeechSessionOptions(
-            16_000,
+            AudioResampler.OutputRate,
             _settings.SpeechMaxSentences,
             DebounceMs: 500,
             MaxConcurrency: 2,
@@ -2266,7 +2264,7 @@ public partial class App : Application, IResultPresenter
                 if (!ReferenceEquals(_speechCoordinator, coordinator))
                     return;
                 _speechWindow?.SetUsage(
-                    (long)(Math.Max(seconds, 5) * 50));
+                    (long)(Math.Max(seconds, SpeechQuotaGate.MinBilledSeconds) * SpeechQuotaGate.CharsPerSecond));
             }));
 
         var connecting = coordinator.StartAsync(options, cancellationToken);
@@ -2377,10 +2375,10 @@ public partial class App : Application, IResultPresenter
     {
         var remaining = SpeechQuotaGate.DescribeDuration(usage.RemainingMonthlyChars);
         var hint = usage.RemainingDailyChars is { } daily
-            ? $"语音按 {50} 字符/秒计费，" +
+            ? $"语音按 {SpeechQuotaGate.CharsPerSecond} 字符/秒计费，" +
               $"今天可讲约 {SpeechQuotaGate.DescribeDuration(daily)}," +
               $"本月约 {remaining}"
-            : $"语音按 {50} 字符/秒计费，" +
+            : $"语音按 {SpeechQuotaGate.CharsPerSecond} 字符/秒计费，" +
               $"本月剩余可讲约 {remaining}";
         _mainWindow?.SetSpeechQuota(hint);
     }

@@ -90,9 +90,7 @@ internal sealed class ImageTranslationCoordinator : IDisposable
             var shown = await PresentEarlierAsync(imageTask, textTask, originApp).ConfigureAwait(false);
             var image = await imageTask.ConfigureAwait(false);
             var (ocr, text) = await textTask.ConfigureAwait(false);
-            // Target text here holds the recognized text, not its translation; that goes in
-            // TargetText of the result below.
-            var targetText = ocr.Succeeded ? ocr.Text : string.Empty;
+            var recognizedText = ocr.Succeeded ? ocr.Text : string.Empty;
             var textResult = text is { Succeeded: true } ? text : null;
             var textError = ocr.Succeeded
                 ? (text is { Succeeded: false } failed ? failed.Error?.Message : null)
@@ -102,7 +100,7 @@ internal sealed class ImageTranslationCoordinator : IDisposable
 
             // The run fails only when there is neither a translated image nor any recognized text;
             // a text translation error alone is shown beside the OCR text.
-            if (!image.Succeeded && targetText.Length == 0)
+            if (!image.Succeeded && recognizedText.Length == 0)
             {
                 _reportError(image.Error?.Message ?? ocr.Error?.Message ?? "截图翻译失败");
                 return;
@@ -112,13 +110,13 @@ internal sealed class ImageTranslationCoordinator : IDisposable
 
             // A second presentation happens when a result was not yet shown, or when text was
             // shown first but the image failed, so the card can drop its pending state.
-            var panicShowImage = image.Succeeded && !shown.Image;
-            var panicShowText = targetText.Length > 0 && !shown.Text;
+            var showImage = image.Succeeded && !shown.Image;
+            var showText = recognizedText.Length > 0 && !shown.Text;
             var textUpdate = shown.Text && !image.Succeeded;
-            if (!panicShowImage && !panicShowText && !textUpdate) return;
+            if (!showImage && !showText && !textUpdate) return;
             _present(new ImageCaptureResult(
                 image.Succeeded ? image.JpegBytes : null,
-                targetText,
+                recognizedText,
                 textResult?.TranslatedText,
                 textError,
                 originApp,
@@ -145,7 +143,7 @@ internal sealed class ImageTranslationCoordinator : IDisposable
     {
         // WhenAny returns the task that completed first, including a faulted one; awaiting it then
         // rethrows into RunAsync's handlers.
-        if (await Task.WhenAny((Task)imageTask, (Task)textTask).ConfigureAwait(false) == imageTask)
+        if (await Task.WhenAny(imageTask, textTask).ConfigureAwait(false) == imageTask)
         {
             var image = await imageTask.ConfigureAwait(false);
             // A failed image first does not wait for the text; the final pass in RunAsync presents

@@ -85,7 +85,7 @@ public partial class MainWindow : Window
         _ready = true;
         ApplyCaptureState();
         ShowPage(MainPageId.Home);
-        // Runs at ApplyCaptureState-idle priority, after the first layout pass, so PageHost
+        // Runs at ApplicationIdle priority, after the first layout pass, so PageHost
         // normally has a real size by then.
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, PrebuildPages);
     }

@@ -51,7 +51,7 @@ public partial class DocumentPage : UserControl
         _settings = settings;
         _settingsService = settingsService;
         LoadLanguages();
-        RestoreLastFolder();
+        ShowTargetLanguage();
         // The tick flushes pending progress and stops the timer once a tick finds nothing new.
         _progressTimer.Tick += (_, _) => FlushProgress();
     }
@@ -355,7 +355,7 @@ public partial class DocumentPage : UserControl
         _settingsService.Save(_settings());
     }
 
-    private void RestoreLastFolder()
+    private void ShowTargetLanguage()
     {
         var code = _settings().DocumentTargetLanguage;
         var name = LanguageCatalog.TryGet(code, out var language) ? language.DisplayName : code;
@@ -487,7 +487,7 @@ public partial class DocumentPage : UserControl
         FailedCard.Visibility = Visibility.Collapsed;
         ErrorCard.Visibility = Visibility.Collapsed;
         ProgressCard.Visibility = Visibility.Collapsed;
-        RestoreLastFolder();
+        ShowTargetLanguage();
     }
 
     private void FlushProgress()

@@ -224,8 +224,8 @@ public partial class NotesPage : UserControl
         DetailPanel.Visibility = _selected is null ? Visibility.Collapsed : Visibility.Visible;
 
         // Grading needs a selected row and a signed-in account, and must not be mid-request.
-        var signedIn = _selected is not null && _account.IsSignedIn && !_grading;
-        SetGradeEnabled(signedIn);
+        var canGrade = _selected is not null && _account.IsSignedIn && !_grading;
+        SetGradeEnabled(canGrade);
     }
 
     private void ShowDetail(Note note)

@@ -109,7 +109,7 @@ public partial class PlanPage : System.Windows.Controls.UserControl
         }
 
         var paid = !string.Equals(session!.Profile.Plan, "free", StringComparison.OrdinalIgnoreCase);
-        var term = paid ? session.Profile.PlanDisplay : session.Profile.PlanDisplay;
+        var term = session.Profile.PlanDisplay;
         PlanPillText.Text = term;
         PlanNameText.Text = term;
         PlanTermText.Text = paid ? "已订阅" : "长期有效";

@@ -67,7 +67,7 @@ public sealed class GatewaySpeechTransport : ISpeechTransport, IAsyncDisposable
         var asrUri = AsrUri();
         // The probe targets the same host and path as the socket, with only the scheme mapped
         // back: wss becomes https and ws becomes http.
-        var httpsUri = new UriBuilder(asrUri)
+        var probeUri = new UriBuilder(asrUri)
         {
             Scheme = asrUri.Scheme == "wss" ? "https" : "http"
         }.Uri;
@@ -78,7 +78,7 @@ public sealed class GatewaySpeechTransport : ISpeechTransport, IAsyncDisposable
         var probeClient = _sharedClient ?? new HttpClient();
         try
         {
-            using var probe = new HttpRequestMessage(HttpMethod.Get, httpsUri);
+            using var probe = new HttpRequestMessage(HttpMethod.Get, probeUri);
             probe.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             probe.Headers.Add("X-FT-Device", _deviceFingerprint);
             using var probeResponse = await probeClient.SendAsync(probe, probeTimeout.Token)

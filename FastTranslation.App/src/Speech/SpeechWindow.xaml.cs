@@ -118,7 +118,7 @@ public sealed partial class SpeechWindow : Window
         _paused = true;
         _timer.Stop();
         LiveDot.Fill = (Brush)FindResource("TextMutedBrush");
-        StateText.Text = $"已暂停，字幕保留；点「继续」重开一轮采集（每轮最少按 {5} 秒计费）";
+        StateText.Text = $"已暂停，字幕保留；点「继续」重开一轮采集（每轮最少按 {SpeechQuotaGate.MinBilledSeconds} 秒计费）";
         PauseButton.Content = "继续";
         SetStopButtonRunning(false);
         UpdateElapsed();
