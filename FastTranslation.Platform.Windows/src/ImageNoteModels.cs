@@ -1,21 +1,56 @@
 namespace FastTranslation.Platform.Windows;
 
-public sealed record ImageNoteContext(string TargetText, string SourceLang, string TargetLang, string Model)
+/// <summary>
+/// Provenance for an OCR result: the translation, languages and model used for the
+/// selected image, so a later edit can never combine that image with a newer
+/// language selection.
+/// </summary>
+public sealed record ImageNoteContext(
+    string TargetText,
+    string SourceLang,
+    string TargetLang,
+    string Model)
 {
-    public static readonly ImageNoteContext Empty = new(string.Empty, string.Empty, string.Empty, string.Empty);
+    /// <summary>
+    /// With no context TargetText is blank, so Create never keeps a translation or model.
+    /// </summary>
+    public static readonly ImageNoteContext Empty = new(
+        string.Empty, string.Empty, string.Empty, string.Empty);
 }
 
-public sealed record ImageNoteDraft(string SourceText, string TargetText, string SourceLang, string TargetLang, string Model)
+/// <summary>
+/// A note image remembers its OCR provenance, while editing controls whether that
+/// image's translation still matches the editable text. A user edit may repair
+/// formatting, add context, or correct wording; the earlier translation is then dropped.
+/// </summary>
+public sealed record ImageNoteDraft(
+    string SourceText,
+    // Empty when the edited text no longer matches the automatic translation.
+    string TargetText,
+    string SourceLang,
+    string TargetLang,
+    string Model)
 {
-    public static ImageNoteDraft Create(string? originalText, string? editedText, ImageNoteContext context)
+    public static ImageNoteDraft Create(
+        string? originalText,
+        string? editedText,
+        ImageNoteContext? context)
     {
-        // The edited text, trimmed, is always the note's source; null becomes empty.
-        var src = editedText?.Trim() ?? string.Empty;
-        var ctx = context ?? ImageNoteContext.Empty;
-        // The earlier translation is only reused when the user left the text as it was (ordinal
-        // compare after trimming) and a non-blank target exists. Otherwise the target and model
-        // are blanked so a stale translation is not attached.
-        var unchanged = ctx.TargetText.Trim().Length > 0 && string.Equals(src, originalText?.Trim(), StringComparison.Ordinal);
-        return new ImageNoteDraft(src, unchanged ? ctx.TargetText.Trim() : string.Empty, ctx.SourceLang, ctx.TargetLang, unchanged ? ctx.Model : string.Empty);
+        // A null edit is treated as empty text.
+        var current = editedText?.Trim() ?? string.Empty;
+        var source = context ?? ImageNoteContext.Empty;
+        // The translation survives only when it is non-blank and the trimmed edit equals the
+        // trimmed original, compared ordinally. For example " Hello " edited to "Hello" keeps it,
+        // but "hello" drops it. A null original never matches.
+        var preserveAutomaticTranslation = source.TargetText.Trim().Length > 0 &&
+            string.Equals(current, originalText?.Trim(), StringComparison.Ordinal);
+
+        // Languages are always carried over; the model is cleared together with the translation.
+        return new(
+            current,
+            preserveAutomaticTranslation ? source.TargetText.Trim() : string.Empty,
+            source.SourceLang,
+            source.TargetLang,
+            preserveAutomaticTranslation ? source.Model : string.Empty);
     }
 }
