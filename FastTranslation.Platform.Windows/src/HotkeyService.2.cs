@@ -21,8 +21,7 @@ public sealed class HotkeyService : IDisposable
     {
         // Message sink that stays alive across the app lifetime (no WPF window
         // required, so the tray app can run windowless).
-        var dummy = new MessageWindow();
-        _source = dummy.Source;
+        _source = new MessageWindow().Source;
         _source.AddHook(WndProc);
     }
 

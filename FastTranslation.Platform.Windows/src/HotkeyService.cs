@@ -38,8 +38,7 @@ public sealed class HotkeyService : IDisposable
     /// <summary>Creates the message-only window and hooks WndProc.</summary>
     public HotkeyService()
     {
-        var targets = new MessageWindow();
-        _source = targets.Source;
+        _source = new MessageWindow().Source;
         _source.AddHook(WndProc);
     }
 

@@ -180,7 +180,7 @@ public sealed class LowLevelMouseMonitor : IDisposable
         var iBeamUp = IsSystemIBeam();
         // Example: with a 500 ms setting, a release 400 ms after the previous one and within the
         // pixel box counts as the next click in a run; at 600 ms the count restarts at 1.
-        var isDouble = (long)time - _lastClickMs <= _doubleClickMs
+        var isDouble = time - _lastClickMs <= _doubleClickMs
                        && Math.Abs(pt.X - _lastClickPoint.X) <= _doubleClickPx
                        && Math.Abs(pt.Y - _lastClickPoint.Y) <= _doubleClickPx;
         // Counting happens on release, so a drag release can also continue or restart a run.

@@ -10,7 +10,7 @@ using Point = System.Windows.Point;
 
 namespace FastTranslation.Platform.Windows;
 
-/// <summary>浮层结果卡（阶段二：增强版）。</summary>
+/// <summary>浮层结果卡。</summary>
 /// <remarks>
 /// 视觉/交互：
 ///  - 无边框不抢焦点、圆角描边；锚定在选区下方，无选区时靠近光标。
@@ -218,8 +218,7 @@ public sealed class ResultCardWindow : IDisposable
             // keeps the card out of Alt+Tab and stops it from taking focus from the source
             // application.
             NativeMethods.SetWindowLong(hwnd, GwlExStyle, exStyle | WsExNoActivate | WsExToolWindow | WsExTopmost);
-            var source = System.Windows.Interop.HwndSource.FromHwnd(hwnd);
-            source?.AddHook(WndProc);
+            System.Windows.Interop.HwndSource.FromHwnd(hwnd)?.AddHook(WndProc);
         };
 
         // Both Tick handlers run in the order they were added. The card hides first, then the copy

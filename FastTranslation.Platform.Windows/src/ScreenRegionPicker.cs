@@ -30,10 +30,10 @@ public static class ScreenRegionPicker
         await Dispatcher.Yield(DispatcherPriority.Render);
         NativeMethods.DwmFlush();
 
-        var left = NativeMethods.GetSystemMetrics(NativeMethods.SmXvirtualscreen);
-        var top = NativeMethods.GetSystemMetrics(NativeMethods.SmYvirtualscreen);
-        var width = NativeMethods.GetSystemMetrics(NativeMethods.SmCxvirtualscreen);
-        var height = NativeMethods.GetSystemMetrics(NativeMethods.SmCyvirtualscreen);
+        var left = NativeMethods.GetSystemMetrics(NativeMethods.SM_XVIRTUALSCREEN);
+        var top = NativeMethods.GetSystemMetrics(NativeMethods.SM_YVIRTUALSCREEN);
+        var width = NativeMethods.GetSystemMetrics(NativeMethods.SM_CXVIRTUALSCREEN);
+        var height = NativeMethods.GetSystemMetrics(NativeMethods.SM_CYVIRTUALSCREEN);
         // Grabbed before the overlay shows, so the overlay itself is never in the picture.
         var frame = Grab(left, top, width, height);
 

@@ -159,7 +159,7 @@ public sealed class SelectionToolbar : IDisposable
         {
             // While the pointer is over the bar, the timer is restarted for another full 8 seconds
             // instead of hiding.
-            if (IsMouseOverPhysical())
+            if (IsMouseOver())
             {
                 _hideTimer.Stop();
                 _hideTimer.Start();
@@ -187,7 +187,7 @@ public sealed class SelectionToolbar : IDisposable
     {
         // Marking the message handled with MA_NOACTIVATE lets the click reach the button without
         // activating this window.
-        if (msg == 0x0021 /* WM_MOUSEACTIVATE */) { handled = true; return 3 /* MA_NOACTIVATE */; }
+        if (msg == NativeMethods.WM_MOUSEACTIVATE) { handled = true; return NativeMethods.MA_NOACTIVATE; }
         return IntPtr.Zero;
     }
 
@@ -234,14 +234,14 @@ public sealed class SelectionToolbar : IDisposable
     }
 
     /// <summary>虚拟屏幕边界（物理像素，覆盖所有显示器），用于把工具条夹在屏幕范围内。</summary>
-    private static int WorkLeft() => NativeMethods.GetSystemMetrics(76);  // SM_XVIRTUALSCREEN
-    private static int WorkTop() => NativeMethods.GetSystemMetrics(77);   // SM_YVIRTUALSCREEN
+    private static int WorkLeft() => NativeMethods.GetSystemMetrics(NativeMethods.SM_XVIRTUALSCREEN);
+    private static int WorkTop() => NativeMethods.GetSystemMetrics(NativeMethods.SM_YVIRTUALSCREEN);
     /// <summary>
     /// The right and bottom edges are origin plus width or height; on multi-monitor setups the
     /// origin can be negative.
     /// </summary>
-    private static int WorkRight() => WorkLeft() + NativeMethods.GetSystemMetrics(78);
-    private static int WorkBottom() => WorkTop() + NativeMethods.GetSystemMetrics(79);
+    private static int WorkRight() => WorkLeft() + NativeMethods.GetSystemMetrics(NativeMethods.SM_CXVIRTUALSCREEN);
+    private static int WorkBottom() => WorkTop() + NativeMethods.GetSystemMetrics(NativeMethods.SM_CYVIRTUALSCREEN);
 
     public void Hide()
     {
@@ -249,7 +249,7 @@ public sealed class SelectionToolbar : IDisposable
         if (_window.IsVisible) _window.Hide();
     }
 
-    private bool IsMouseOverPhysical()
+    private bool IsMouseOver()
     {
         try
         {

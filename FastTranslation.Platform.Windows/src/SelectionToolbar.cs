@@ -89,7 +89,7 @@ public sealed class SelectionToolbar : IDisposable
         _hideTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(8) };
         _hideTimer.Tick += (_, _) =>
         {
-            if (IsMouseOverPhysical())
+            if (IsMouseOver())
             {
                 // Stop then Start restarts a full 8-second interval, so the toolbar stays while
                 // the pointer rests on it and is checked again later.
@@ -146,10 +146,10 @@ public sealed class SelectionToolbar : IDisposable
     {
         // Clicking the toolbar must not activate it, so the source window keeps
         // focus and its selection.
-        if (msg == NativeMethods.WmMouseActivate)
+        if (msg == NativeMethods.WM_MOUSEACTIVATE)
         {
             handled = true;
-            return NativeMethods.MaNoActivate;
+            return (IntPtr)NativeMethods.MA_NOACTIVATE;
         }
 
         return IntPtr.Zero;
@@ -169,8 +169,8 @@ public sealed class SelectionToolbar : IDisposable
         double x, y;
         // Uses the last rect of the selection. Rects with a zero width or height fall back to the
         // anchor point.
-        var firstRect = captured.Rects.Count > 0 ? (ScreenRect?)captured.Rects[captured.Rects.Count - 1] : null;
-        if (firstRect is { } r && r.Height > 0 && r.Width > 0)
+        var lastRect = captured.Rects.Count > 0 ? (ScreenRect?)captured.Rects[captured.Rects.Count - 1] : null;
+        if (lastRect is { } r && r.Height > 0 && r.Width > 0)
         {
             // The toolbar's right edge lines up with the rect's right edge, sitting 6 px below it
             // and flipping above when it would pass the bottom.
@@ -212,10 +212,10 @@ public sealed class SelectionToolbar : IDisposable
 
     // Bounds of the whole virtual screen: on a multi-monitor desktop its origin
     // can be negative when a monitor is placed left of / above the primary one.
-    private static int WorkLeft() => NativeMethods.GetSystemMetrics(NativeMethods.SmXvirtualscreen);
-    private static int WorkTop() => NativeMethods.GetSystemMetrics(NativeMethods.SmYvirtualscreen);
-    private static int WorkRight() => WorkLeft() + NativeMethods.GetSystemMetrics(NativeMethods.SmCxvirtualscreen);
-    private static int WorkBottom() => WorkTop() + NativeMethods.GetSystemMetrics(NativeMethods.SmCyvirtualscreen);
+    private static int WorkLeft() => NativeMethods.GetSystemMetrics(NativeMethods.SM_XVIRTUALSCREEN);
+    private static int WorkTop() => NativeMethods.GetSystemMetrics(NativeMethods.SM_YVIRTUALSCREEN);
+    private static int WorkRight() => WorkLeft() + NativeMethods.GetSystemMetrics(NativeMethods.SM_CXVIRTUALSCREEN);
+    private static int WorkBottom() => WorkTop() + NativeMethods.GetSystemMetrics(NativeMethods.SM_CYVIRTUALSCREEN);
 
     public void Hide()
     {
@@ -227,7 +227,7 @@ public sealed class SelectionToolbar : IDisposable
         }
     }
 
-    private bool IsMouseOverPhysical()
+    private bool IsMouseOver()
     {
         try
         {

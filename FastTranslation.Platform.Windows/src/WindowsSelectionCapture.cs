@@ -244,11 +244,11 @@ public sealed class WindowsSelectionCapture : ISelectionCapture, IDisposable
         if (uia != null && !string.IsNullOrEmpty(uia.Text))
         {
             // Degenerate rects are dropped; coordinates are truncated, so 10.9 becomes 10.
-            var r = uia.Rects.Where(r => !r.IsEmpty && r.Width > 0 && r.Height > 0)
+            var rects = uia.Rects.Where(r => !r.IsEmpty && r.Width > 0 && r.Height > 0)
                 .Select(r => new ScreenRect((int)r.X, (int)r.Y, (int)r.Width, (int)r.Height)).ToList();
             // The UIA-reported window wins; the caller's handle is used only when UIA gave 0.
             var hwnd = uia.SourceWindowHandle != 0 ? uia.SourceWindowHandle : fallbackWindowHandle;
-            return new CapturedSelection(uia.Text, r, point, CaptureMethod.UiAutomation,
+            return new CapturedSelection(uia.Text, rects, point, CaptureMethod.UiAutomation,
                 !string.IsNullOrEmpty(sourceProcessName) ? sourceProcessName : GetProcessName(hwnd),
                 hwnd, uia.RuntimeId, uia.IsWritable);
         }
@@ -262,10 +262,10 @@ public sealed class WindowsSelectionCapture : ISelectionCapture, IDisposable
         var uia = _reader.ReadAt(point);
         if (uia != null && !string.IsNullOrEmpty(uia.Text))
         {
-            var r = uia.Rects.Where(r => !r.IsEmpty && r.Width > 0 && r.Height > 0)
+            var rects = uia.Rects.Where(r => !r.IsEmpty && r.Width > 0 && r.Height > 0)
                 .Select(r => new ScreenRect((int)r.X, (int)r.Y, (int)r.Width, (int)r.Height)).ToList();
             return Task.FromResult(new CapturedSelection(
-                uia.Text, r, point, CaptureMethod.UiAutomation, GetProcessName(uia.SourceWindowHandle), uia.SourceWindowHandle,
+                uia.Text, rects, point, CaptureMethod.UiAutomation, GetProcessName(uia.SourceWindowHandle), uia.SourceWindowHandle,
                 uia.RuntimeId, uia.IsWritable));
         }
         // This path returns Empty while ReadSelectionAt returns Failed, which callers may treat
